@@ -1,0 +1,9 @@
+using System.Net.Sockets;
+
+namespace DraraRel.WindowsAgent.Networks.Adapters
+{
+    public interface INetworkListerersProvider
+    {
+        NetworkListeners GetActiveNetworkListerers(AddressFamily ipVersion);
+    }
+}

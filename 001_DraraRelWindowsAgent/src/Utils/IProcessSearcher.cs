@@ -1,0 +1,7 @@
+namespace DraraRel.WindowsAgent.Utils
+{
+    public interface IProcessSearcher
+    {
+        int? FindExplorerProcessId(int sessionId);
+    }
+}

@@ -1,0 +1,55 @@
+using System;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using DraraRel.WindowsAgent.TrayIcon.Configurations;
+using Unity;
+
+namespace DraraRel.WindowsAgent.TrayIcon
+{
+  public class ApplicationRunner : IApplicationRunner
+  {
+    private readonly DraraRel.WindowsAgent.TrayIcon.TrayIcons.ITrayIconChecker _trayIconChecker;
+    private readonly DraraRel.WindowsAgent.TrayIcon.TrayIcons.ITrayIconContext _trayIconContext;
+
+    public ApplicationRunner(
+      DraraRel.WindowsAgent.TrayIcon.TrayIcons.ITrayIconChecker trayIconChecker,
+      DraraRel.WindowsAgent.TrayIcon.TrayIcons.ITrayIconContext trayIconContext)
+    {
+      _trayIconChecker = trayIconChecker;
+      _trayIconContext = trayIconContext;
+    }
+
+    public void Start()
+    {
+      string name = Assembly.GetExecutingAssembly().GetType().GUID.ToString();
+      using (var mutex = new Mutex(false, name, out bool createdNew))
+      {
+        if (createdNew && _trayIconChecker.Enabled)
+          Application.Run((ApplicationContext)_trayIconContext);
+      }
+    }
+  }
+
+  public class Program
+  {
+    [STAThread]
+    public static void Main()
+    {
+
+      try
+      {
+        var container = UnityConfig.RegisterComponents();
+
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+
+        container.Resolve<IApplicationRunner>().Start();
+      }
+      catch (Exception ex)
+      {
+        MessageBox.Show(ex.Message, "Error");
+      }
+    }
+  }
+}

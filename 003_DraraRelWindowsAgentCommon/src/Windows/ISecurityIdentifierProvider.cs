@@ -1,0 +1,7 @@
+namespace DraraRel.WindowsAgent.Common.Windows
+{
+    public interface ISecurityIdentifierProvider
+    {
+        string GetUsername(string sid);
+    }
+}
