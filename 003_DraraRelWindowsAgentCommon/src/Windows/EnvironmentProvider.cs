@@ -14,7 +14,7 @@ namespace DraraRel.WindowsAgent.Common.Windows
         {
             get
             {
-                var machineName = Dns.GetHostName();
+                var machineName = System.Net.Dns.GetHostName();
                 // Dns.GetHostName is preferred because Environment.MachineName is the NetBIOS
                 // name, cut to 15 characters; the NetBIOS name is only a fallback when the host
                 // name comes back empty.
