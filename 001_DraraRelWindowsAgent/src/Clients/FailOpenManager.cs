@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Timers;
+using DraraRel.WindowsAgent.Api.Contracts.Responses;
 using DraraRel.WindowsAgent.Common.Extensions;
 using DraraRel.WindowsAgent.Common.WindowsRegistries;
 using DraraRel.WindowsAgent.Configurations;
@@ -99,7 +100,7 @@ namespace DraraRel.WindowsAgent.Clients
             try
             {
                 _logger.Debug($"Checking API availability ...");
-                ValidationResult result = await Client.ValidateRegistrationAsync();
+                ValidateClientResponse result = await Client.ValidateRegistrationAsync();
                 isAvailable = result.IsValid;
                 _logger.Debug($"API is available ...");
             }

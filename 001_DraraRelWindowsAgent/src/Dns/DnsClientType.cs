@@ -10,6 +10,7 @@ namespace DraraRel.WindowsAgent.Dns
         Udp, 
         Tcp,
         Local,
-        LocalIpv6
+        LocalIpv6,
+        NoAvailableServer
     }
 }

@@ -14,7 +14,7 @@ namespace DraraRel.WindowsAgent.Dns
         /// <summary>
         /// retryInBackground lets a failed set be retried later instead of failing immediately.
         /// </summary>
-        bool SetDnsServers(int index, InterfaceProtocolType protocol, IEnumerable<string> servers, string dhcpNetworkHint, bool retryInBackground);
+        bool SetDnsServers(int index, InterfaceProtocolType protocol, IEnumerable<string> servers, string dhcpNetworkHint = null, bool retryInBackground = true);
         /// <summary>
         /// Accepts a collection of DHCP network hints, while the single-interface setter takes only
         /// one string hint.

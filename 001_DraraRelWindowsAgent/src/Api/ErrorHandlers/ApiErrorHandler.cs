@@ -27,7 +27,7 @@ namespace DraraRel.WindowsAgent.Api.ErrorHandlers
         /// Rethrows unless the failure is an HTTP protocol error with a response whose status code
         /// is listed in handleableErrors, so timeouts and DNS failures always propagate.
         /// </summary>
-        public void HandleWebException(WebException exception, IEnumerable<HttpStatusCode> handleableErrors)
+        public void HandleWebException(WebException exception, params HttpStatusCode[] handleableErrors)
         {
             if (exception.Status != WebExceptionStatus.ProtocolError || exception.Response == null || !handleableErrors.Contains(((HttpWebResponse)exception.Response).StatusCode))
             {

@@ -5,7 +5,7 @@ namespace DraraRel.WindowsAgent.Api.ErrorHandlers
 {
     public interface IApiErrorHandler
     {
-        void HandleWebException(WebException exception, IEnumerable<HttpStatusCode> handleableErrors);
+        void HandleWebException(WebException exception, params HttpStatusCode[] handleableErrors);
         /// <summary>
         /// Yields default(T) when no body can be read.
         /// </summary>

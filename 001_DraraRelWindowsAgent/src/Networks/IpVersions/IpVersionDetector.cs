@@ -7,7 +7,6 @@ using DraraRel.WindowsAgent.Common.Extensions;
 using DraraRel.WindowsAgent.Common.WindowsRegistries;
 using DraraRel.WindowsAgent.Configurations;
 using DraraRel.WindowsAgent.Extensions;
-using DraraRel.WindowsAgent.Models.Interfaces;
 using DraraRel.WindowsAgent.Utils;
 using log4net;
 using DraraRel.WindowsAgent.Common.Windows;

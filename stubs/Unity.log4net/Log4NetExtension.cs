@@ -1,0 +1,18 @@
+// Stand-in for Unity.log4net's Log4NetExtension: lets the container hand an ILog to every
+// constructor that asks for one, from log4net configured by the application's .config.
+using log4net;
+using log4net.Config;
+using Unity;
+using Unity.Extension;
+
+namespace Unity.log4net
+{
+    public class Log4NetExtension : UnityContainerExtension
+    {
+        protected override void Initialize()
+        {
+            XmlConfigurator.Configure();
+            Container.RegisterFactory<ILog>(container => LogManager.GetLogger("DraraRel.WindowsAgent"));
+        }
+    }
+}
