@@ -153,7 +153,6 @@ namespace DraraRel.WindowsAgent
                 _dnsServersPinger.InitializeClients(_ipVersionDetector.Detect());
                 StartHyperVServices();
                 _dnsProxy.Start();
-                _dnsServersPinger.PingDnsServersReachability(true, true);
                 _dnsServersPinger.Start();
                 _localHostManager.UpdateHostInfo();
                 _localHostManager.Start();
