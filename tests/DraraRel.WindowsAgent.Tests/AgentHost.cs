@@ -1,0 +1,253 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Xml.Linq;
+using Newtonsoft.Json;
+
+namespace DraraRel.WindowsAgent.Tests
+{
+    /// <summary>
+    /// Runs the built agent under Mono as its users run it (a console), in a sandbox: its own Mono
+    /// registry, Windows host state folder and PATH with the netsh/ipconfig stand-ins, against the
+    /// API and resolver stand-ins started with the given settings.
+    /// </summary>
+    public sealed class AgentHost : IDisposable
+    {
+        private const string RegistryKey = "LocalMachine/software/drararel/agent";
+        private readonly List<Process> _processes = new List<Process>();
+        private readonly StringBuilder _agentOutput = new StringBuilder();
+        private Process _agent;
+
+        public AgentHost()
+        {
+            Folder = Path.Combine(Path.GetTempPath(), "agent-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Folder);
+            ApiSettings = new Dictionary<string, object>
+            {
+                ["listen"] = "127.0.0.1:8780",
+                ["state"] = Path.Combine(Folder, "api"),
+                ["secret_keys"] = new[] { "SITE-SECRET-1" },
+                ["site"] = new Dictionary<string, object>
+                {
+                    ["gdpr"] = false,
+                    ["local_domains"] = new[] { "corp.example.lan" },
+                    ["local_resolvers"] = new[] { "127.0.0.53" },
+                    ["is_legacy_vpn_active"] = "false",
+                    ["diagnostics_sharing_enabled"] = true,
+                    ["remote_diagnostics_enabled"] = false
+                },
+                ["downloads"] = Path.Combine(Folder, "downloads"),
+                ["update"] = null
+            };
+            SetRegistry("NetworkKey", "SITE-SECRET-1");
+        }
+
+        public static string Root
+        {
+            get
+            {
+                var folder = TestFolder;
+                while (!File.Exists(Path.Combine(folder.FullName, "DraraRel.slnx")))
+                {
+                    folder = folder.Parent;
+                }
+                return folder.FullName;
+            }
+        }
+
+        public static string Configuration => TestFolder.Parent.Name;
+
+        private static DirectoryInfo TestFolder => new FileInfo(typeof(AgentHost).Assembly.Location).Directory;
+
+        public string Folder { get; }
+        public string HostState => Path.Combine(Folder, "host");
+        public string EventLogFolder => Path.Combine(Folder, "eventlog");
+        public Dictionary<string, object> ApiSettings { get; }
+        public string AgentOutput { get { lock (_agentOutput) return _agentOutput.ToString(); } }
+        public int? ExitCode => _agent.HasExited ? _agent.ExitCode : (int?)null;
+
+        public void WriteApiSettings()
+        {
+            File.WriteAllText(Path.Combine(Folder, "api.json"), JsonConvert.SerializeObject(ApiSettings));
+        }
+
+        public void StartApi()
+        {
+            WriteApiSettings();
+            Start("python3", $"\"{Path.Combine(Root, "stubs/api-server/api_server.py")}\" \"{Path.Combine(Folder, "api.json")}\"", null);
+            WaitForPort("127.0.0.1", 8780);
+        }
+
+        public void StartResolver()
+        {
+            var settings = new Dictionary<string, object>
+            {
+                ["listen"] = new[] { "127.0.0.36", "127.0.0.37" },
+                ["tls_name"] = "dns1.draradns.test",
+                ["cert_folder"] = Path.Combine(Folder, "cert"),
+                ["ping_name"] = "ping.draradns.local",
+                ["records"] = new Dictionary<string, object> { ["www.example.test"] = new Dictionary<string, object> { ["A"] = new[] { "192.0.2.80" } } }
+            };
+            File.WriteAllText(Path.Combine(Folder, "resolver.json"), JsonConvert.SerializeObject(settings));
+            var resolver = Start("python3", $"\"{Path.Combine(Root, "stubs/resolver/resolver.py")}\" \"{Path.Combine(Folder, "resolver.json")}\"", null);
+            ResolverLog = resolver;
+            WaitForPort("127.0.0.36", 853);
+        }
+
+        public Process ResolverLog { get; private set; }
+
+        public void StartAgent()
+        {
+            var exe = Path.Combine(Root, "001_DraraRelWindowsAgent/bin", Configuration, "net48/DraraRelAgent.exe");
+            _agent = Start("mono", $"\"{exe}\" console", _agentOutput);
+        }
+
+        /// <summary>
+        /// Enter in the agent's console, as a person stops it; returns its exit code.
+        /// </summary>
+        public int StopAgent()
+        {
+            if (!_agent.HasExited)
+            {
+                _agent.StandardInput.WriteLine();
+                _agent.StandardInput.Flush();
+            }
+            Assert(_agent.WaitForExit(30000), "agent did not stop");
+            return _agent.ExitCode;
+        }
+
+        public bool WaitFor(Func<bool> condition, int seconds = 30)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (DateTime.UtcNow < end)
+            {
+                if (condition())
+                {
+                    return true;
+                }
+                Thread.Sleep(200);
+            }
+            return condition();
+        }
+
+        public string GetRegistry(string name)
+        {
+            var file = Path.Combine(Folder, "registry", RegistryKey, "values.xml");
+            for (var i = 0; i < 20; i++)
+            {
+                try
+                {
+                    return File.Exists(file)
+                        ? XDocument.Load(file).Root.Elements("value").FirstOrDefault(o => (string)o.Attribute("name") == name)?.Value
+                        : null;
+                }
+                catch (Exception)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Writes a value as an installer would leave it, in Mono's registry file format; only
+        /// before the agent starts.
+        /// </summary>
+        public void SetRegistry(string name, string value)
+        {
+            var file = Path.Combine(Folder, "registry", RegistryKey, "values.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            var document = File.Exists(file) ? XDocument.Load(file) : new XDocument(new XElement("values"));
+            document.Root.Elements("value").Where(o => (string)o.Attribute("name") == name).Remove();
+            document.Root.Add(new XElement("value", new XAttribute("name", name), new XAttribute("type", "string"), value));
+            document.Save(file);
+        }
+
+        public string[] AdapterDnsServers(string family = "2")
+        {
+            var folder = Path.Combine(HostState, "adapters");
+            return Directory.Exists(folder)
+                ? Directory.GetFiles(folder, "*." + family).SelectMany(File.ReadAllLines).ToArray()
+                : new string[0];
+        }
+
+        private Process Start(string fileName, string arguments, StringBuilder output)
+        {
+            var startInfo = new ProcessStartInfo(fileName, arguments)
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                WorkingDirectory = Folder
+            };
+            startInfo.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Folder, "registry");
+            startInfo.EnvironmentVariables["WINDOWS_HOST_STATE"] = HostState;
+            startInfo.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + EventLogFolder;
+            startInfo.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs/windows-tools") + ":" + Environment.GetEnvironmentVariable("PATH");
+            var process = Process.Start(startInfo);
+            var sink = output ?? new StringBuilder();
+            process.OutputDataReceived += (sender, e) => { lock (sink) sink.AppendLine(e.Data); };
+            process.ErrorDataReceived += (sender, e) => { lock (sink) sink.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            _processes.Add(process);
+            return process;
+        }
+
+        private static void WaitForPort(string host, int port)
+        {
+            for (var i = 0; i < 100; i++)
+            {
+                try
+                {
+                    using var client = new TcpClient(host, port);
+                    return;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            throw new TimeoutException($"{host}:{port} did not open");
+        }
+
+        private static void Assert(bool condition, string message)
+        {
+            if (!condition)
+            {
+                throw new TimeoutException(message);
+            }
+        }
+
+        public void Dispose()
+        {
+            foreach (var process in _processes)
+            {
+                try
+                {
+                    if (!process.HasExited)
+                    {
+                        process.Kill();
+                        process.WaitForExit(5000);
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            }
+            try
+            {
+                Directory.Delete(Folder, true);
+            }
+            catch (Exception)
+            {
+            }
+        }
+    }
+}
