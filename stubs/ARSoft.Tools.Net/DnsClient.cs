@@ -90,7 +90,7 @@ namespace ARSoft.Tools.Net.Dns
                 }
                 catch (Exception e) when (!(e is OperationCanceledException) || !token.IsCancellationRequested)
                 {
-                    Logger?.Debug($"DNS query to {endpoint} failed: {e.Message}");
+                    Logger?.Debug($"DNS query to {endpoint} failed: {e.GetBaseException().Message}");
                 }
             }
             return inconclusive;

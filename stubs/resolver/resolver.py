@@ -3,7 +3,8 @@
 
 Usage: resolver.py SETTINGS.json
 Settings: listen (loopback addresses), port (53), tls_port (853), tls_name (the AuthName its
-certificate is made for at start, in cert_folder), ping_name, and records {"name": {"A": [...],
+certificate is made for at start, in cert_folder; with mono_trust the certificate is put in Mono's
+user trust store, so the agent's DNS-over-TLS client trusts it), ping_name, and records {"name": {"A": [...],
 "AAAA": [...], "TXT": [...]}}. Answers A/AAAA/TXT from the records, NXDOMAIN otherwise; for the
 probe name it echoes the EDNS0 options it got, one TXT per option, and a TXT "client_id <id>" with
 the id read from option 65012 (no option, no such TXT). Each query's options are logged to stderr.
@@ -125,6 +126,13 @@ def make_certificate():
     subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "30", "-subj", f"/CN={name}",
                     "-addext", f"subjectAltName=DNS:{name}", "-addext", "basicConstraints=critical,CA:TRUE",
                     "-keyout", key, "-out", cert], check=True, capture_output=True)
+    if SETTINGS.get("mono_trust"):
+        # Mono's TLS (BTLS) trusts the PEM certificates in its user store named <subject hash>.0.
+        store = os.path.expanduser("~/.config/.mono/new-certs/Trust")
+        os.makedirs(store, exist_ok=True)
+        digest = subprocess.run(["openssl", "x509", "-noout", "-subject_hash", "-in", cert], check=True, capture_output=True, text=True).stdout.strip()
+        with open(cert) as source, open(os.path.join(store, digest + ".0"), "w") as target:
+            target.write(source.read())
     context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     context.load_cert_chain(cert, key)
     return context, cert

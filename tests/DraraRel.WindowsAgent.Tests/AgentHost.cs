@@ -83,23 +83,68 @@ namespace DraraRel.WindowsAgent.Tests
             WaitForPort("127.0.0.1", 8780);
         }
 
+        /// <summary>
+        /// The upstream resolvers (127.0.0.36/37) answering www.example.test.
+        /// </summary>
         public void StartResolver()
+        {
+            ResolverOutput = StartResolver("upstream", new[] { "127.0.0.36", "127.0.0.37" }, true, "www.example.test", "192.0.2.80");
+        }
+
+        /// <summary>
+        /// A resolver on 127.0.0.53, the adapters' original server and the site's local resolver.
+        /// </summary>
+        public void StartOriginalResolver()
+        {
+            OriginalResolverOutput = StartResolver("original", new[] { "127.0.0.53" }, false, "printer.corp.example.lan", "192.0.2.99",
+                "www.example.test", "192.0.2.81");
+        }
+
+        private StringBuilder StartResolver(string name, string[] addresses, bool monoTrust, params string[] records)
         {
             var settings = new Dictionary<string, object>
             {
-                ["listen"] = new[] { "127.0.0.36", "127.0.0.37" },
+                ["listen"] = addresses,
                 ["tls_name"] = "dns1.draradns.test",
-                ["cert_folder"] = Path.Combine(Folder, "cert"),
+                ["cert_folder"] = Path.Combine(Folder, name + "-cert"),
+                ["mono_trust"] = monoTrust,
                 ["ping_name"] = "ping.draradns.local",
-                ["records"] = new Dictionary<string, object> { ["www.example.test"] = new Dictionary<string, object> { ["A"] = new[] { "192.0.2.80" } } }
+                ["records"] = Enumerable.Range(0, records.Length / 2).ToDictionary(i => records[2 * i], i => new Dictionary<string, object> { ["A"] = new[] { records[2 * i + 1] } })
             };
-            File.WriteAllText(Path.Combine(Folder, "resolver.json"), JsonConvert.SerializeObject(settings));
-            var resolver = Start("python3", $"\"{Path.Combine(Root, "stubs/resolver/resolver.py")}\" \"{Path.Combine(Folder, "resolver.json")}\"", null);
-            ResolverLog = resolver;
-            WaitForPort("127.0.0.36", 853);
+            var file = Path.Combine(Folder, name + ".json");
+            File.WriteAllText(file, JsonConvert.SerializeObject(settings));
+            var output = new StringBuilder();
+            Start("python3", $"\"{Path.Combine(Root, "stubs/resolver/resolver.py")}\" \"{file}\"", output);
+            WaitForPort(addresses[0], 853);
+            return output;
         }
 
-        public Process ResolverLog { get; private set; }
+        /// <summary>
+        /// Every adapter starts with the static DNS server 127.0.0.53, in the host state and in its
+        /// Tcpip registry parameters, as Windows keeps a static server.
+        /// </summary>
+        public void SeedOriginalDnsServers()
+        {
+            foreach (var nic in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
+            {
+                int index;
+                try
+                {
+                    index = nic.GetIPProperties().GetIPv4Properties().Index;
+                }
+                catch (Exception)
+                {
+                    continue;
+                }
+                Directory.CreateDirectory(Path.Combine(HostState, "adapters"));
+                File.WriteAllText(Path.Combine(HostState, "adapters", $"{index}.2"), "127.0.0.53\n");
+                SetRegistry($"LocalMachine/system/currentcontrolset/services/tcpip/parameters/interfaces/{nic.Id.ToLowerInvariant()}", "NameServer", "127.0.0.53");
+            }
+        }
+
+        public StringBuilder ResolverOutput { get; private set; }
+
+        public StringBuilder OriginalResolverOutput { get; private set; }
 
         public void StartAgent()
         {
@@ -138,13 +183,12 @@ namespace DraraRel.WindowsAgent.Tests
         public string GetRegistry(string name)
         {
             var file = Path.Combine(Folder, "registry", RegistryKey, "values.xml");
+            // Mono rewrites the file on each change, so a missing or partial file is read again.
             for (var i = 0; i < 20; i++)
             {
                 try
                 {
-                    return File.Exists(file)
-                        ? XDocument.Load(file).Root.Elements("value").FirstOrDefault(o => (string)o.Attribute("name") == name)?.Value
-                        : null;
+                    return XDocument.Load(file).Root.Elements("value").FirstOrDefault(o => (string)o.Attribute("name") == name)?.Value;
                 }
                 catch (Exception)
                 {
@@ -158,9 +202,11 @@ namespace DraraRel.WindowsAgent.Tests
         /// Writes a value as an installer would leave it, in Mono's registry file format; only
         /// before the agent starts.
         /// </summary>
-        public void SetRegistry(string name, string value)
+        public void SetRegistry(string name, string value) => SetRegistry(RegistryKey, name, value);
+
+        public void SetRegistry(string key, string name, string value)
         {
-            var file = Path.Combine(Folder, "registry", RegistryKey, "values.xml");
+            var file = Path.Combine(Folder, "registry", key, "values.xml");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             var document = File.Exists(file) ? XDocument.Load(file) : new XDocument(new XElement("values"));
             document.Root.Elements("value").Where(o => (string)o.Attribute("name") == name).Remove();

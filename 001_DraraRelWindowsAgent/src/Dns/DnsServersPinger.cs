@@ -23,7 +23,8 @@ namespace DraraRel.WindowsAgent.Dns
     /// options. A server is reachable when its reply echoes the options and holds a TXT that starts
     /// with "client_id" and ends with this client's id. Transports are tried in the registry's
     /// UpstreamOrder (default UDP, TCP, DNS over TLS); the first with a reachable server becomes
-    /// the available client type.
+    /// the available client type; with none reachable the agent resolves through the original
+    /// servers (Local), and with no upstream configured at all there is no available server.
     /// </summary>
     public class DnsServersPinger : IDnsServersPinger
     {
@@ -141,7 +142,7 @@ namespace DraraRel.WindowsAgent.Dns
 
                 if (pingCycle)
                 {
-                    SetAvailableDnsClientType(DnsClientType.NoAvailableServer);
+                    SetAvailableDnsClientType(Clients.Values.Any(o => o.IsNotEmpty()) ? DnsClientType.Local : DnsClientType.NoAvailableServer);
                     _failOpenManager.DnsPingFailed();
                     PingDnsServersFailed?.Invoke(this, EventArgs.Empty);
                 }

@@ -15,6 +15,7 @@ namespace DraraRel.WindowsAgent.Tests.Agent
         public void Start_registers_validates_syncs_points_adapters_and_stop_restores_them()
         {
             using var host = new AgentHost();
+            host.SeedOriginalDnsServers();
             host.StartApi();
             host.StartResolver();
             host.StartAgent();
@@ -30,7 +31,8 @@ namespace DraraRel.WindowsAgent.Tests.Agent
 
             Assert.Equal(0, host.StopAgent());
             Assert.Equal("-3", host.GetRegistry("Address"));
-            Assert.Empty(host.AdapterDnsServers());
+            Assert.DoesNotContain("127.0.0.2", host.AdapterDnsServers());
+            Assert.Contains("127.0.0.53", host.AdapterDnsServers());
         }
 
         [Fact]
