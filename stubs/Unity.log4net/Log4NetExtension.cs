@@ -1,5 +1,6 @@
 // Stand-in for Unity.log4net's Log4NetExtension: lets the container hand an ILog to every
-// constructor that asks for one, from log4net configured by the application's .config.
+// constructor that asks for one, from log4net configured by the application's .config (when it
+// has a log4net section).
 using log4net;
 using log4net.Config;
 using Unity;
@@ -11,7 +12,10 @@ namespace Unity.log4net
     {
         protected override void Initialize()
         {
-            XmlConfigurator.Configure();
+            if (System.Configuration.ConfigurationManager.GetSection("log4net") != null)
+            {
+                XmlConfigurator.Configure();
+            }
             Container.RegisterFactory<ILog>(container => LogManager.GetLogger("DraraRel.WindowsAgent"));
         }
     }

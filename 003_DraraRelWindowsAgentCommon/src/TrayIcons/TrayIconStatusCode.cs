@@ -8,6 +8,13 @@ namespace DraraRel.WindowsAgent.Common.TrayIcons
         None,
         NetworkProblem = -1,
         LocalSystemProblem = -2,
-        ServicePaused = -3
+        ServicePaused = -3,
+        /// <summary>
+        /// The agent's registry Address status codes: -1 a client (registration) failure, -2 another
+        /// failure, -3 the agent stopped.
+        /// </summary>
+        NotRunningRegistrationError = -1,
+        NotRunningLocalError = -2,
+        NotRunning = -3
     }
 }

@@ -1,0 +1,7 @@
+namespace DraraRel.WindowsAgent.TrayIcon.TrayIcons
+{
+    public interface ITrayIconChecker
+    {
+        bool Enabled { get; }
+    }
+}
