@@ -65,7 +65,7 @@ namespace DraraRel.WindowsAgent.TrayIcon.Forms
                 TargetFileName = $"diagnostics-{hostname}-{timestamp:yyyyMMdd-HHmmss}.zip",
                 InfoFileName = _configuration.DiagnosticsInfoFileName,
                 DiagnosticsFilePath = _configuration.DiagnosticsFileName,
-                ShareResult = _shareResultCheckBox.Visible && _shareResultCheckBox.Checked,
+                ShareResult = IsSharingEnabled && _shareResultCheckBox.Checked,
                 UploadUrl = _configuration.ApiUrl
             };
 
@@ -140,12 +140,14 @@ namespace DraraRel.WindowsAgent.TrayIcon.Forms
         /// </summary>
         private void UpdateControls()
         {
-            _shareResultCheckBox.Visible = _windowsRegistry.GetKeyValue(WindowsRegistryKey.DiagnosticsSharingEnabled).TryTo<bool>();
+            _shareResultCheckBox.Visible = IsSharingEnabled;
             _reasonTextBox.Enabled = !_running;
             _runButton.Enabled = !_running && _reasonTextBox.Text.IsNotEmpty();
             _runButton.BackColor = _runButton.Enabled ? Settings.Default.ButtonEnabledBackColor : Settings.Default.ButtonDisabledBackColor;
             _runButton.ForeColor = _runButton.Enabled ? Settings.Default.ButtonEnabledForeColor : Settings.Default.ButtonDisabledForeColor;
         }
+
+        private bool IsSharingEnabled => _windowsRegistry.GetKeyValue(WindowsRegistryKey.DiagnosticsSharingEnabled).TryTo<bool>();
 
         private void RunInFormThread(Action action)
         {
