@@ -22,6 +22,7 @@ namespace DraraRel.WindowsAgent.Tests
         private readonly List<Process> _processes = new List<Process>();
         private readonly StringBuilder _agentOutput = new StringBuilder();
         private Process _agent;
+        private Process _api;
 
         public AgentHost()
         {
@@ -79,7 +80,7 @@ namespace DraraRel.WindowsAgent.Tests
         public void StartApi()
         {
             WriteApiSettings();
-            Start("python3", $"\"{Path.Combine(Root, "stubs/api-server/api_server.py")}\" \"{Path.Combine(Folder, "api.json")}\"", null);
+            _api = Start("python3", $"\"{Path.Combine(Root, "stubs/api-server/api_server.py")}\" \"{Path.Combine(Folder, "api.json")}\"", null);
             WaitForPort("127.0.0.1", 8780);
         }
 
@@ -146,10 +147,47 @@ namespace DraraRel.WindowsAgent.Tests
 
         public StringBuilder OriginalResolverOutput { get; private set; }
 
-        public void StartAgent()
+        /// <summary>
+        /// appSettings of the agent's .config to change for this run.
+        /// </summary>
+        public Dictionary<string, string> AgentSettings { get; } = new Dictionary<string, string>();
+
+        public string AgentFolder => Path.Combine(Folder, "agent");
+
+        /// <summary>
+        /// Runs a copy of the built agent (with AgentSettings applied) in a console, or as a service
+        /// under the service control manager stand-in.
+        /// </summary>
+        public void StartAgent(bool asService = false)
         {
-            var exe = Path.Combine(Root, "001_DraraRelWindowsAgent/bin", Configuration, "net48/DraraRelAgent.exe");
-            _agent = Start("mono", $"\"{exe}\" console", _agentOutput);
+            var built = Path.Combine(Root, "001_DraraRelWindowsAgent/bin", Configuration, "net48");
+            Directory.CreateDirectory(AgentFolder);
+            foreach (var file in Directory.GetFiles(built))
+            {
+                File.Copy(file, Path.Combine(AgentFolder, Path.GetFileName(file)), true);
+            }
+            var config = Path.Combine(AgentFolder, "DraraRelAgent.exe.config");
+            var document = XDocument.Load(config);
+            foreach (var setting in AgentSettings)
+            {
+                document.Root.Element("appSettings").Elements("add").Single(o => (string)o.Attribute("key") == setting.Key).SetAttributeValue("value", setting.Value);
+            }
+            document.Save(config);
+            _agent = Start("mono", $"\"{Path.Combine(AgentFolder, "DraraRelAgent.exe")}\"{(asService ? string.Empty : " console")}", _agentOutput);
+        }
+
+        public void StopApi()
+        {
+            _api.Kill();
+            _api.WaitForExit(5000);
+        }
+
+        /// <summary>
+        /// The service control stand-in's command, as a person sends a control.
+        /// </summary>
+        public void Sc(string arguments)
+        {
+            Start(Path.Combine(Root, "stubs/windows-tools/sc.exe"), arguments, null).WaitForExit(10000);
         }
 
         /// <summary>
