@@ -345,7 +345,7 @@ namespace DraraRel.WindowsAgent
             _logger.Info("Restarting service ...");
             if (_console)
             {
-                StopAgent(AddressStatus.ProcessStopped);
+                StopAgent(AddressStatus.ProcessStopped, false);
                 OnStart(new string[0]);
                 return;
             }
@@ -386,7 +386,11 @@ namespace DraraRel.WindowsAgent
             }
         }
 
-        private void StopAgent(string addressStatus)
+        /// <summary>
+        /// A restart in a console keeps the adapters pointed at the proxy for the agent that starts
+        /// again in this process; any other stop restores them.
+        /// </summary>
+        private void StopAgent(string addressStatus, bool restoreAdapters = true)
         {
             lock (_stopLocker)
             {
@@ -405,7 +409,10 @@ namespace DraraRel.WindowsAgent
                 _dnsServersPinger.Stop();
                 _localHostManager.Stop();
                 _dnsProxy.Stop();
-                _localHostManager.Dispose();
+                if (restoreAdapters)
+                {
+                    _localHostManager.Dispose();
+                }
                 if (_windowsRegistry.GetKeyValue(WindowsRegistryKey.EnableHyperVSupport).TryTo<bool>() && _hyperVManager.IsServiceActive)
                 {
                     _hyperVManager.StopService();

@@ -106,7 +106,8 @@ namespace System.ServiceProcess
 
         /// <summary>
         /// Starts the service with this process's arguments and carries out its controls until it
-        /// stops; a start asked for within two seconds of a stop (a restart) starts it again.
+        /// stops, and two seconds more, so a restart asked for in the stop can start the service
+        /// again in a new process.
         /// </summary>
         public static void Run(ServiceBase service)
         {
@@ -121,10 +122,6 @@ namespace System.ServiceProcess
             while (!service._stopped || DateTime.UtcNow - stoppedAt < TimeSpan.FromSeconds(2))
             {
                 Thread.Sleep(Poll);
-                if (service._stopped && ServiceRegistry.GetState(service.ServiceName) == ServiceControllerStatus.StartPending)
-                {
-                    service.StartService(command.Skip(1).ToArray());
-                }
                 foreach (var line in ServiceRegistry.TakeControls(control))
                 {
                     service.Control(line.Split(' '));
@@ -189,17 +186,17 @@ namespace System.ServiceProcess
         public ServiceControllerStatus Status => ServiceRegistry.GetState(_name) ?? throw new InvalidOperationException($"Service {_name} was not found");
 
         /// <summary>
-        /// A hosted service is started again by its host, a stopped one with a command line by
-        /// running it; any other is marked running.
+        /// A stopped service with a command line is started by running it in a new process; any
+        /// other is marked running.
         /// </summary>
         public void Start()
         {
             var service = ServiceRegistry.Find(_name) ?? throw new InvalidOperationException($"Service {_name} was not found");
-            if (ServiceRegistry.IsHosted(service))
+            if (Status != ServiceControllerStatus.Stopped)
             {
-                ServiceRegistry.SetState(_name, ServiceControllerStatus.StartPending);
+                return;
             }
-            else if (service.Length > 4)
+            if (service.Length > 4)
             {
                 ServiceRegistry.SetState(_name, ServiceControllerStatus.StartPending);
                 Process.Start(new ProcessStartInfo("/bin/sh", $"-c '{string.Join(" ", service.Skip(4)).Replace("'", "'\\''")} </dev/null >/dev/null 2>&1 &'") { UseShellExecute = false });

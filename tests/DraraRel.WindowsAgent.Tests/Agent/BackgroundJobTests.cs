@@ -100,5 +100,36 @@ namespace DraraRel.WindowsAgent.Tests.Agent
             Assert.Contains("Fail open session expired", host.AgentOutput);
             host.StopAgent();
         }
+    
+
+        [Theory]
+        [InlineData("vendor", true)]
+        [InlineData("foreign", false)]
+        public void Auto_update_installs_an_offered_package_only_when_its_signer_is_a_configured_issuer(string signer, bool installed)
+        {
+            using var host = new AgentHost();
+            host.AgentSettings["AutoUpdateInterval"] = "1";
+            var package = Path.Combine((string)host.ApiSettings["downloads"], "DraraRelAgentUpdate.msi");
+            var tool = Path.Combine(Path.GetDirectoryName(typeof(BackgroundJobTests).Assembly.Location), "DraraRelDiagnostics.exe");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Path.Combine(AgentHost.Root, "stubs/api-server/sign_package.sh"),
+                $"\"{Path.GetDirectoryName(package)}\" \"{tool}\" DraraRelAgentUpdate.msi {signer}") { UseShellExecute = false }).WaitForExit();
+            host.ApiSettings["update"] = "DraraRelAgentUpdate.msi";
+            host.StartApi();
+            host.StartResolver();
+            host.StartAgent();
+
+            var record = Path.Combine(host.HostState, "installed");
+            Assert.True(host.WaitFor(() => installed ? File.Exists(record) : host.AgentOutput.Contains("Update package could not be verified"), 60), host.AgentOutput);
+            if (installed)
+            {
+                var sha256 = string.Concat(System.Security.Cryptography.SHA256.Create().ComputeHash(File.ReadAllBytes(package)).Select(o => o.ToString("x2")));
+                Assert.Matches($"^/i .*\\.msi /qn sha256={sha256}$", File.ReadAllLines(record).First());
+            }
+            else
+            {
+                Assert.False(File.Exists(record));
+            }
+            host.StopAgent();
+        }
     }
 }
