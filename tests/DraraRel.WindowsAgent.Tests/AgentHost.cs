@@ -176,6 +176,15 @@ namespace DraraRel.WindowsAgent.Tests
             _agent = Start("mono", $"\"{Path.Combine(AgentFolder, "DraraRelAgent.exe")}\"{(asService ? string.Empty : " console")}", _agentOutput);
         }
 
+        /// <summary>
+        /// Ends the agent at once, as a crash does; its output so far is kept.
+        /// </summary>
+        public void KillAgent()
+        {
+            _agent.Kill();
+            _agent.WaitForExit(5000);
+        }
+
         public void StopApi()
         {
             _api.Kill();

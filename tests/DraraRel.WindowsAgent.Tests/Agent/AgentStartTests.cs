@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -81,6 +82,25 @@ namespace DraraRel.WindowsAgent.Tests.Agent
             Assert.True(host.WaitFor(() => host.GetRegistry("Registered") == "1" && host.GetRegistry("LastApiSync") != null), host.AgentOutput);
             Assert.Equal(clientId, host.GetRegistry("ClientId"));
             host.StopAgent();
+        }
+    
+
+        [Fact]
+        public void Start_after_a_crash_restores_the_adapter_left_on_the_proxy_from_the_stored_backup()
+        {
+            using var host = new AgentHost();
+            host.SeedOriginalDnsServers();
+            host.StartApi();
+            host.StartResolver();
+            host.StartAgent();
+            Assert.True(host.WaitFor(() => host.AdapterDnsServers().Contains("127.0.0.2") && host.GetRegistry("InterfaceInfo") != null), host.AgentOutput);
+            host.KillAgent();
+
+            host.StartAgent();
+
+            Assert.True(host.WaitFor(() => Regex.IsMatch(host.AgentOutput, @"still proxy address, restoring interface data.*Restoring previous IPv4 DNS servers for interface [^\n]* \[127\.0\.0\.53\]", RegexOptions.Singleline)), host.AgentOutput);
+            host.StopAgent();
+            Assert.Contains("127.0.0.53", host.AdapterDnsServers());
         }
     }
 }
