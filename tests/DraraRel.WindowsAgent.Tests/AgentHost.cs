@@ -23,6 +23,7 @@ namespace DraraRel.WindowsAgent.Tests
         private readonly StringBuilder _agentOutput = new StringBuilder();
         private Process _agent;
         private Process _api;
+        private Process _resolver;
 
         public AgentHost()
         {
@@ -90,6 +91,7 @@ namespace DraraRel.WindowsAgent.Tests
         public void StartResolver()
         {
             ResolverOutput = StartResolver("upstream", new[] { "127.0.0.36", "127.0.0.37" }, true, "www.example.test", "192.0.2.80");
+            _resolver = _processes.Last();
         }
 
         /// <summary>
@@ -189,6 +191,12 @@ namespace DraraRel.WindowsAgent.Tests
         {
             _api.Kill();
             _api.WaitForExit(5000);
+        }
+
+        public void StopResolver()
+        {
+            _resolver.Kill();
+            _resolver.WaitForExit(5000);
         }
 
         /// <summary>

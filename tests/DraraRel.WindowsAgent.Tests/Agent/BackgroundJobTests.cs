@@ -79,28 +79,45 @@ namespace DraraRel.WindowsAgent.Tests.Agent
             host.StopAgent();
         }
 
-        [Fact]
-        public void Api_failures_start_a_fail_open_session_that_ends_when_the_api_answers_again()
+        [Theory]
+        [InlineData("api")]
+        [InlineData("resolver")]
+        public void Failures_start_a_fail_open_session_that_ends_when_api_and_resolvers_answer_again(string failing)
         {
             using var host = new AgentHost();
             host.AgentSettings["LocalDomainsSyncInterval"] = "1";
+            host.AgentSettings["PingDnsServersInterval"] = "1";
             host.AgentSettings["FailOpenInterval"] = "1";
             host.AgentSettings["ApiRequestFailuresLimit"] = "2";
+            host.AgentSettings["ResolveFailuresLimit"] = "2";
             host.StartApi();
             host.StartResolver();
             host.StartAgent();
             Assert.True(host.WaitFor(() => host.GetRegistry("CurrentValues") != null && IsRunning()), host.AgentOutput);
 
-            host.StopApi();
-            Assert.True(host.WaitFor(() => !IsRunning()), host.AgentOutput);
-            Assert.Contains("Fail open session started", host.AgentOutput);
+            if (failing == "api")
+            {
+                host.StopApi();
+            }
+            else
+            {
+                host.StopResolver();
+            }
+            Assert.True(host.WaitFor(() => host.AgentOutput.Contains("Fail open session started")), host.AgentOutput);
+            Assert.False(IsRunning());
 
-            host.StartApi();
+            if (failing == "api")
+            {
+                host.StartApi();
+            }
+            else
+            {
+                host.StartResolver();
+            }
             Assert.True(host.WaitFor(IsRunning), host.AgentOutput);
             Assert.Contains("Fail open session expired", host.AgentOutput);
             host.StopAgent();
         }
-    
 
         [Theory]
         [InlineData("vendor", true)]
