@@ -1,10 +1,11 @@
 using System;
-using DraraRel.WindowsAgent.Common.TrayIcons;
 
 namespace DraraRel.WindowsAgent.TrayIcon.TrayIcons
 {
+    /// <summary>
+    /// The tray icon with its menu; the context disposes it when the application ends.
+    /// </summary>
     public interface ITrayIconApplication : IDisposable
     {
-        TrayIconStatus Status { get; }
     }
 }
