@@ -11,15 +11,14 @@ using DraraRel.WindowsAgent.Configurations.TlsDnsServersConfiguration;
 namespace DraraRel.WindowsAgent.Configurations
 {
     /// <summary>
-    /// Reads the agent's appSettings. The API URL and the upstream resolvers come from the active
-    /// environment block unless the ApiUrl / NormalDnsServers(Ipv6) settings or the tlsDnsServers
-    /// section name others. Lists are comma-separated; PgpPublicKeys holds each armored key in base64.
+    /// Reads the agent's appSettings. The upstream resolvers come from the active environment block
+    /// unless the NormalDnsServers(Ipv6) settings or the tlsDnsServers section name others (the API
+    /// URL likewise, in ConfigurationBase). Lists are comma-separated; PgpPublicKeys holds each
+    /// armored key in base64.
     /// </summary>
     public class Configuration : ConfigurationBase, IConfiguration
     {
         private ConfigurationEnvironmentSettings Settings => Environments[Environment, IsWhiteLabel];
-
-        public new string ApiUrl => GetConfigurationValue("ApiUrl").IsNotEmpty() ? GetConfigurationValue("ApiUrl") : base.ApiUrl;
 
         public Version Version => Assembly.GetExecutingAssembly().GetName().Version;
 

@@ -4,12 +4,10 @@ using DraraRel.WindowsAgent.Common.Extensions;
 namespace DraraRel.WindowsAgent.TrayIcon.Configurations
 {
     /// <summary>
-    /// Reads the tray's appSettings; the API URL comes from the active environment block unless the
-    /// ApiUrl setting names another.
+    /// Reads the tray's appSettings.
     /// </summary>
     public class Configuration : ConfigurationBase, IConfiguration
     {
-        public new string ApiUrl => GetConfigurationValue("ApiUrl").IsNotEmpty() ? GetConfigurationValue("ApiUrl") : base.ApiUrl;
         public string TrayIconFullName => GetConfigurationValue("TrayIconFullName");
         public string TrayIconDomainName => GetConfigurationValue("TrayIconDomainName");
         public int UpdateStatusInterval => GetConfigurationValue("UpdateStatusInterval").TryTo<int>();

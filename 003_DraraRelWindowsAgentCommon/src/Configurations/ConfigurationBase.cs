@@ -64,10 +64,12 @@ namespace DraraRel.WindowsAgent.Common.Configurations
         {
             get
             {
-                // If no entry matches the configured environment and white-label flag, the indexer
-                // returns null and this line throws NullReferenceException. That includes the case
-                // where the Environment key is missing.
-                return Environments[Environment, IsWhiteLabel].ApiUrl;
+                // An ApiUrl app setting, when present, names another API (runs here: the stand-in).
+                // Otherwise, if no entry matches the configured environment and white-label flag,
+                // the indexer returns null and this line throws NullReferenceException. That
+                // includes the case where the Environment key is missing.
+                var apiUrl = GetConfigurationValue("ApiUrl");
+                return apiUrl.IsNotEmpty() ? apiUrl : Environments[Environment, IsWhiteLabel].ApiUrl;
             }
         }
 
