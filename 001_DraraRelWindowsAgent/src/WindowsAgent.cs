@@ -253,9 +253,9 @@ namespace DraraRel.WindowsAgent
             FailOpenManager.FailOpenSessionRequired += OnFailOpenSessionRequired;
             FailOpenManager.FailOpenSessionExpired += OnFailOpenSessionExpired;
             _dnsServersPinger.PingDnsServersFailed += OnPingDnsServersFailed;
-            _localDomainsSynchronizer.ConfigurationChanged += OnConfigurationChanged;
-            NetworkChange.NetworkAddressChanged += OnNetworkChanged;
-            NetworkChange.NetworkAvailabilityChanged += OnNetworkChanged;
+            _localDomainsSynchronizer.ConfigurationChanged += OnHostChanged;
+            NetworkChange.NetworkAddressChanged += OnHostChanged;
+            NetworkChange.NetworkAvailabilityChanged += OnHostChanged;
         }
 
         private void Unwire()
@@ -263,9 +263,9 @@ namespace DraraRel.WindowsAgent
             FailOpenManager.FailOpenSessionRequired -= OnFailOpenSessionRequired;
             FailOpenManager.FailOpenSessionExpired -= OnFailOpenSessionExpired;
             _dnsServersPinger.PingDnsServersFailed -= OnPingDnsServersFailed;
-            _localDomainsSynchronizer.ConfigurationChanged -= OnConfigurationChanged;
-            NetworkChange.NetworkAddressChanged -= OnNetworkChanged;
-            NetworkChange.NetworkAvailabilityChanged -= OnNetworkChanged;
+            _localDomainsSynchronizer.ConfigurationChanged -= OnHostChanged;
+            NetworkChange.NetworkAddressChanged -= OnHostChanged;
+            NetworkChange.NetworkAvailabilityChanged -= OnHostChanged;
         }
 
         private void StartHyperVServices()
@@ -302,12 +302,11 @@ namespace DraraRel.WindowsAgent
             _logger.Info("No upstream DNS server answered, resolving through the original DNS servers");
         }
 
-        private void OnConfigurationChanged(object sender, EventArgs e)
-        {
-            Task.Run(() => _localHostManager.UpdateHostInfo(null, null));
-        }
-
-        private void OnNetworkChanged(object sender, EventArgs e)
+        /// <summary>
+        /// Changed local domains or a network change: the adapters and local-domain routing are
+        /// worked out again.
+        /// </summary>
+        private void OnHostChanged(object sender, EventArgs e)
         {
             Task.Run(() => _localHostManager.UpdateHostInfo(null, null));
         }
