@@ -150,12 +150,15 @@ namespace DraraRel.WindowsAgent.Dns
 
         private async Task OnQueryReceived(InterfaceProtocolType protocol, QueryReceivedEventArgs e)
         {
-            if (_queryProcessor.TrayIconQuery(e, BuildQueryArgs()))
+            var query = e.Query as DnsMessage;
+
+            // Only a TXT question can be a tray query, so the tray's status (registry reads) is
+            // built for those alone rather than for every query.
+            if (query?.Questions.FirstOrDefault()?.RecordType == RecordType.Txt && _queryProcessor.TrayIconQuery(e, BuildQueryArgs()))
             {
                 return;
             }
 
-            var query = e.Query as DnsMessage;
             if (query == null || query.Questions.Count == 0)
             {
                 return;
