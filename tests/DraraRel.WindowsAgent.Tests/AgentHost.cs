@@ -221,7 +221,12 @@ namespace DraraRel.WindowsAgent.Tests
             return _agent.ExitCode;
         }
 
-        public bool WaitFor(Func<bool> condition, int seconds = 30)
+        public bool WaitFor(Func<bool> condition, int seconds = 30) => Poll(condition, seconds);
+
+        /// <summary>
+        /// Checks the condition every 200 ms until it holds or the seconds run out.
+        /// </summary>
+        public static bool Poll(Func<bool> condition, int seconds)
         {
             var end = DateTime.UtcNow.AddSeconds(seconds);
             while (DateTime.UtcNow < end)

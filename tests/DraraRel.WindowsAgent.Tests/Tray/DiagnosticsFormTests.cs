@@ -32,7 +32,7 @@ namespace DraraRel.WindowsAgent.Tests.Tray
 
         private static string Message(Form form) => form.Controls["_messageLabel"].Text;
 
-        private static bool WaitFor(Func<bool> condition) => new AgentHost().WaitFor(condition, 60);
+        private static bool WaitFor(Func<bool> condition) => AgentHost.Poll(condition, 60);
 
         [Fact]
         public void Run_packs_the_tool_output_with_the_reason_and_uploads_the_zip_to_the_api()
