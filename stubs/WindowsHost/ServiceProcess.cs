@@ -155,13 +155,15 @@ namespace System.ServiceProcess
                     Stop();
                     break;
                 case "custom" when control.Length > 1:
+                    // Preshutdown (15) reaches only a service that accepts it (256), and stops it after.
                     var code = int.Parse(control[1]);
-                    if (code < 128 && (acceptedCommands & 256) == 0 && code == 15)
+                    var preshutdown = code == 15;
+                    if (preshutdown && (acceptedCommands & 256) == 0)
                     {
                         break;
                     }
                     OnCustomCommand(code);
-                    if (code == 15)
+                    if (preshutdown)
                     {
                         Stop();
                     }
