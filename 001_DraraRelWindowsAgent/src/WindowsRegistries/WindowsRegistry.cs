@@ -23,7 +23,7 @@ namespace DraraRel.WindowsAgent.WindowsRegistries
         /// This hides the base method rather than overriding it. The logging applies only when the
         /// call is made through this class's type.
         /// </summary>
-        public override void SetKeyValue(string keyName, string keyValue)
+        public new void SetKeyValue(string keyName, string keyValue)
         {
             try
             {

@@ -65,7 +65,7 @@ namespace DraraRel.WindowsAgent.Common.WindowsRegistries
             return default(T);
         }
 
-        public virtual void SetKeyValue(string keyName, string keyValue)
+        public void SetKeyValue(string keyName, string keyValue)
         {
             SetString(this.DefaultWindowsRegistryKey, keyName, keyValue);
         }
