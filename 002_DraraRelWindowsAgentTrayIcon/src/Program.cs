@@ -24,6 +24,7 @@ namespace DraraRel.WindowsAgent.TrayIcon
     {
       string name = Assembly.GetExecutingAssembly().GetType().GUID.ToString();
       using (var mutex = new Mutex(false, name, out bool createdNew))
+      using ((ApplicationContext)_trayIconContext)
       {
         if (createdNew && _trayIconChecker.Enabled)
           Application.Run((ApplicationContext)_trayIconContext);

@@ -59,5 +59,17 @@ namespace DraraRel.WindowsAgent.Tests.Tray
             Assert.Equal(string.Format(Resources.StatusTitle, Resources.ResourceManager.GetString(title)),
                 container.Resolve<ITrayIconStatusManager>().ResolveStatusTitle(new TrayIconStatus { ErrorCode = code }));
         }
+
+        [Fact]
+        public void The_tray_app_disabled_in_the_registry_disposes_its_icon_and_ends_with_exit_code_0()
+        {
+            Registry.SetValue(AgentKey, "TrayIcon", "DISABLED");
+            var tray = System.IO.Path.Combine(AgentHost.Root, "001_DraraRelWindowsAgent/bin", AgentHost.Configuration, "net48", "DraraRelAgentTrayIcon.exe");
+
+            using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", $"\"{tray}\"") { UseShellExecute = false });
+
+            Assert.True(process.WaitForExit(60000));
+            Assert.Equal(0, process.ExitCode);
+        }
     }
 }
