@@ -137,10 +137,8 @@ namespace System.ServiceProcess
             _stopped = false;
             ServiceRegistry.SetState(ServiceName, ServiceControllerStatus.StartPending);
             OnStart(args);
-            if (!_stopped)
-            {
-                ServiceRegistry.SetState(ServiceName, ServiceControllerStatus.Running);
-            }
+            // Running only from StartPending: a stop the service asked for in OnStart keeps its state.
+            ServiceRegistry.Update(ServiceName, o => o[1] = o[1] == nameof(ServiceControllerStatus.StartPending) ? nameof(ServiceControllerStatus.Running) : o[1]);
         }
 
         private void Control(string[] control)
@@ -310,7 +308,7 @@ namespace WindowsHost
             }
         }
 
-        private static void Update(string name, Action<string[]> change)
+        public static void Update(string name, Action<string[]> change)
         {
             lock (Locker)
             {
