@@ -12,7 +12,8 @@ The settings file (re-read on every request, so a person or a test can change th
   downloads         folder whose files are served at /downloads/<name>, each with
                     /downloads/<name>.sha256sum.asc: "<sha256> <name>" clear-signed with gpg
 The signing key is the stand-in's own test key, signing-key.asc beside this file, imported into a
-fresh gpg home at start; the agent's .config lists its public key (PgpPublicKeys).
+fresh gpg home for each signing, whose gpg-agent is stopped and home removed right after, so nothing
+is left once the stand-in ends; the agent's .config lists its public key (PgpPublicKeys).
   update            file name in downloads offered by auto_update_check, or null
 """
 import hashlib, json, os, re, subprocess, sys, tempfile, threading, uuid
@@ -20,7 +21,6 @@ from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 SETTINGS_PATH = sys.argv[1] if len(sys.argv) > 1 else os.path.join(os.path.dirname(__file__), "settings.json")
 LOCK = threading.Lock()
-GNUPG_HOME = tempfile.mkdtemp(prefix="api-server-gnupg-")
 
 
 def settings():
@@ -44,6 +44,17 @@ def save_state(state):
     os.makedirs(os.path.dirname(state_path()), exist_ok=True)
     with open(state_path(), "w") as f:
         json.dump(state, f, indent=2)
+
+
+def clearsign(data):
+    with tempfile.TemporaryDirectory(prefix="api-server-gnupg-", ignore_cleanup_errors=True) as home:
+        gpg = ["gpg", "--homedir", home, "--batch", "--yes"]
+        try:
+            subprocess.run(gpg + ["--import", os.path.join(os.path.dirname(os.path.abspath(__file__)), "signing-key.asc")],
+                           check=True, capture_output=True)
+            return subprocess.run(gpg + ["--clearsign"], input=data, capture_output=True, check=True).stdout
+        finally:
+            subprocess.run(["gpgconf", "--homedir", home, "--kill", "gpg-agent"], capture_output=True)
 
 
 def site_answer(site):
@@ -150,8 +161,7 @@ class Handler(BaseHTTPRequestHandler):
             content = f.read()
         if signed:
             line = f"{hashlib.sha256(content).hexdigest()} {os.path.basename(path)}\n".encode()
-            content = subprocess.run(["gpg", "--homedir", GNUPG_HOME, "--batch", "--yes", "--clearsign"],
-                                     input=line, capture_output=True, check=True).stdout
+            content = clearsign(line)
         self.reply(200, raw=content, content_type="application/octet-stream")
 
     def log_message(self, fmt, *args):
@@ -159,8 +169,6 @@ class Handler(BaseHTTPRequestHandler):
 
 
 if __name__ == "__main__":
-    subprocess.run(["gpg", "--homedir", GNUPG_HOME, "--batch", "--import", os.path.join(os.path.dirname(os.path.abspath(__file__)), "signing-key.asc")],
-                   check=True, capture_output=True)
     host, port = settings()["listen"].rsplit(":", 1)
     print(f"api-server listening on {host}:{port}", flush=True)
     ThreadingHTTPServer((host, int(port)), Handler).serve_forever()
