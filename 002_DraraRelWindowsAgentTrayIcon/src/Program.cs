@@ -22,7 +22,7 @@ namespace DraraRel.WindowsAgent.TrayIcon
 
     public void Start()
     {
-      string name = Assembly.GetExecutingAssembly().GetType().GUID.ToString();
+      string name = Assembly.GetExecutingAssembly().GetName().Name;
       using (var mutex = new Mutex(false, name, out bool createdNew))
       using ((ApplicationContext)_trayIconContext)
       {

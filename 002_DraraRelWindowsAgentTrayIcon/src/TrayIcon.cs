@@ -81,6 +81,7 @@ namespace DraraRel.WindowsAgent.TrayIcon
                     updateInfoTimer.Stop();
                     updateInfoTimer.AutoReset = false;
                     updateInfoTimer.Enabled = false;
+                    updateInfoTimer.Dispose();
                 }
 
                 if (viewLocalDomainsMenuItem != null)
@@ -99,6 +100,8 @@ namespace DraraRel.WindowsAgent.TrayIcon
                 icon.ContextMenuStrip.Opening -= MenuOpeningHandler;
                 icon.MouseUp -= IconClickHandler;
                 icon.Visible = false;
+                icon.ContextMenuStrip.Dispose();
+                icon.Container.Dispose();
             }
 
             this.disposed = true;
@@ -155,6 +158,7 @@ namespace DraraRel.WindowsAgent.TrayIcon
             icon.ContextMenuStrip.Items.Add(this.openLogsFolderMenuItem);
 
             this.exitMenuItem = Misc.ToolStripMenuItemWithHandler(Resources.ExitTitle, string.Format(Resources.ExitTooltip, Config.TrayIconName), ExitMenuItemClick);
+            icon.ContextMenuStrip.Items.Add(this.exitMenuItem);
         }
 
         private void SetMenuActions()
