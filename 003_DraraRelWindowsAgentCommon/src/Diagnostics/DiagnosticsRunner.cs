@@ -44,6 +44,7 @@ namespace DraraRel.WindowsAgent.Common.Diagnostics
 
         #region Private Fields
         private bool _isRunning;
+        private readonly object _completeLock = new object();
         private CancellationTokenSource _threadCancelToken;
         private DiagnosticsRunContext _context;
         #endregion
@@ -75,14 +76,13 @@ namespace DraraRel.WindowsAgent.Common.Diagnostics
         public int DefaultEstimateTime => DEFAULT_ESTIMATE_TIME;
 
         /// <summary>
-        /// _context is assigned before the running check, so a second call while a run is active
-        /// replaces the context the worker is using.
+        /// A second call while a run is active is ignored and keeps the context the worker is using.
         /// </summary>
         public void Run(DiagnosticsRunContext context)
         {
-            _context = context;
-
             if (_isRunning) return;
+
+            _context = context;
 
             _threadCancelToken = new CancellationTokenSource();
             _isRunning = true;
@@ -105,6 +105,12 @@ namespace DraraRel.WindowsAgent.Common.Diagnostics
                                 RunDiagnostics(tempPath) &&
                                  CreateDiagnosticsInfoFile(tempPath) &&
                                  PackageDiagnostics(tempPath);
+
+                // The collected data is in the package now; its folder goes, in the background.
+                if (tempPath.IsNotEmpty())
+                {
+                    _fileManager.DeleteDirectoryAsync(tempPath);
+                }
 
                 // Upload runs only when the earlier steps succeeded, because && short-circuits.
                 if (_context.ShareResult)
@@ -379,10 +385,13 @@ namespace DraraRel.WindowsAgent.Common.Diagnostics
         /// </summary>
         private void OnComplete(DiagnosticsStatus status)
         {
-            if (!_isRunning) return;
+            lock (_completeLock)
+            {
+                if (!_isRunning) return;
 
-            _threadCancelToken?.Cancel();
-            _isRunning = false;
+                _threadCancelToken?.Cancel();
+                _isRunning = false;
+            }
 
             Completed?.Invoke(this, new DiagnosticsCompletedEventArgs(_context.TargetFolder, _context.TargetFileName, status));
         }

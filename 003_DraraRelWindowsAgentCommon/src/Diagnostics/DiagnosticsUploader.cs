@@ -69,16 +69,16 @@ namespace DraraRel.WindowsAgent.Common.Diagnostics
                 {
                     var status = DiagnosticsStatus.Success;
 
-                    // An error takes precedence over the cancelled flag; Error is raised before
-                    // Completed.
-                    if (e.Error != null)
+                    // A cancelled upload also carries an error, so the cancelled flag is checked
+                    // first; Error is raised before Completed.
+                    if (e.Cancelled)
+                    {
+                        status = DiagnosticsStatus.Cancel;
+                    }
+                    else if (e.Error != null)
                     {
                         Error?.Invoke(this, new DiagnosticsUploadErrorEventArgs(e.Error));
                         status = DiagnosticsStatus.Error;
-                    }
-                    else if (e.Cancelled)
-                    {
-                        status = DiagnosticsStatus.Cancel;
                     }
 
                     Completed?.Invoke(this, new DiagnosticsUploadCompletedEventArgs(status));

@@ -4,11 +4,15 @@ namespace DraraRel.WindowsAgent.Common.Extensions
 {
     public static class VersionExtension
     {
+        /// <summary>
+        /// A missing revision (-1) counts as 0, as in Greater and Less.
+        /// </summary>
         public static bool Equal(this Version @this, Version version)
         {
             return @this.Major == version.Major
                    && @this.Minor == version.Minor
-                   && @this.Build == version.Build;
+                   && @this.Build == version.Build
+                   && (@this.Revision != -1 ? @this.Revision : 0) == (version.Revision != -1 ? version.Revision : 0);
         }
 
         /// <summary>

@@ -62,8 +62,8 @@ namespace DraraRel.WindowsAgent.Common.Utils
 
         public async Task DeleteDirectoryAsync(string path)
         {
-            // This only removes an empty directory and throws otherwise.
-            await Task.Run(() => Directory.Delete(path));
+            // Removes the directory with everything in it.
+            await Task.Run(() => Directory.Delete(path, true));
         }
 
         public async Task DeleteFileAsync(string path)
