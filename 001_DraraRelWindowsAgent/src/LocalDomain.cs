@@ -94,7 +94,7 @@ namespace DraraRel.WindowsAgent {
         public void AddDomain(string domain) {
             // Strips trailing then leading dots, then spaces; "Lab.Example." is stored as
             // ".lab.example".
-            string normalizedDomain = (domain ?? String.Empty).ToLowerInvariant().TrimEnd('.').TrimStart('.').Trim();
+            string normalizedDomain = (domain ?? String.Empty).ToLowerInvariant().Trim().TrimEnd('.').TrimStart('.').Trim();
             if (String.IsNullOrEmpty(normalizedDomain) || this.domains.Contains("." + normalizedDomain)) {
                 return;
             }
@@ -108,7 +108,7 @@ namespace DraraRel.WindowsAgent {
         public void AddDomains(IEnumerable<string> domains) {
             bool changed = false;
             foreach (var domain in domains ?? Enumerable.Empty<string>()) {
-                string normalizedDomain = (domain ?? String.Empty).ToLowerInvariant().TrimEnd('.').TrimStart('.').Trim();
+                string normalizedDomain = (domain ?? String.Empty).ToLowerInvariant().Trim().TrimEnd('.').TrimStart('.').Trim();
                 if (String.IsNullOrEmpty(normalizedDomain) || this.domains.Contains("." + normalizedDomain)) {
                     continue;
                 }

@@ -45,6 +45,14 @@ namespace System.Management
         {
         }
 
+        /// <summary>
+        /// The rows of another class that belong to the same interface (here, the adapter of a configuration).
+        /// </summary>
+        public ManagementObjectCollection GetRelated(string relatedClass)
+        {
+            return new ManagementObjectCollection(WmiClasses.GetInstances(relatedClass).Where(o => Equals(o["InterfaceIndex"], this["InterfaceIndex"])));
+        }
+
         public ManagementBaseObject GetMethodParameters(string methodName)
         {
             return new ManagementBaseObject(methodName, new Dictionary<string, object>());

@@ -29,6 +29,8 @@ namespace WindowsHost
                         ("IPEnabled", true), ("MACAddress", o.Nic.GetPhysicalAddress().ToString()),
                         ("DNSServerSearchOrder", DnsServers(o, Ipv4)),
                         ("DNSDomainSuffixSearchOrder", SearchDomains())));
+                case "win32_networkadapter":
+                    return Interfaces().Select(o => Row(className, ("InterfaceIndex", (uint)o.Index), ("DeviceID", o.Index.ToString())));
                 case "msft_dnsclientserveraddress":
                     return Interfaces().SelectMany(o => new[] { Ipv4, Ipv6 }.Select(family => Row(className,
                         ("InterfaceIndex", (uint)o.Index), ("InterfaceAlias", o.Nic.Name), ("AddressFamily", (ushort)family),
@@ -64,8 +66,8 @@ namespace WindowsHost
                 case "win32_networkadapterconfiguration.setdnsserversearchorder":
                     HostState.SetDnsServers(Convert.ToInt32(row["InterfaceIndex"]), Ipv4, parameters?["DNSServerSearchOrder"] as string[]);
                     return 0;
-                case "win32_networkadapterconfiguration.enable":
-                case "win32_networkadapterconfiguration.disable":
+                case "win32_networkadapter.enable":
+                case "win32_networkadapter.disable":
                     return 0;
                 case "win32_service.changestartmode":
                     var services = HostState.ReadServices();

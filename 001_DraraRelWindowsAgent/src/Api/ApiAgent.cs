@@ -50,7 +50,7 @@ namespace DraraRel.WindowsAgent.Api
 
                 // Only the validate call feeds the fail-open failure counter, counting both
                 // invalid answers and network errors.
-                if (response.IsValid)
+                if (response?.IsValid == true)
                 {
                     _failOpenManager.ResetApiFailures();
                 }
@@ -64,6 +64,7 @@ namespace DraraRel.WindowsAgent.Api
                 _logger.Debug("Sending validate client data", e);
                 _failOpenManager.ApiRequestFailed();
                 _apiErrorHandler.HandleWebException(e, HttpStatusCode.BadRequest);
+                e.Response.Close();
             }
 
             return response ?? new ValidateClientResponse();
@@ -88,6 +89,7 @@ namespace DraraRel.WindowsAgent.Api
                 // whose Errors become the registration failure trace.
                 if (null != e.Response)
                 {
+                    using (e.Response)
                     switch (((HttpWebResponse)e.Response).StatusCode)
                     {
                         case HttpStatusCode.BadRequest:
@@ -179,6 +181,7 @@ namespace DraraRel.WindowsAgent.Api
             {
                 _logger.Debug("Sending reactivate client data", e);
                 _apiErrorHandler.HandleWebException(e, HttpStatusCode.BadRequest);
+                e.Response.Close();
             }
 
             // A default ReactivateClientResponse reaches ReactivateClient's else branch, which

@@ -161,7 +161,7 @@ namespace DraraRel.WindowsAgent.Api
 					LocalDomains = LocalDomains
 						.Where(s => !string.IsNullOrEmpty(s))
 						.ToList()
-						.ConvertAll(d => d.ToLowerInvariant().TrimEnd('.').TrimStart('.').Trim());
+						.ConvertAll(d => d.ToLowerInvariant().Trim().TrimEnd('.').TrimStart('.').Trim());
 				}
 			}
 

@@ -200,7 +200,7 @@ namespace DraraRel.WindowsAgent.Clients
                 result = await DownloadAndVerifyFileAsync(url, filePath);
 
                 // The verified temp file is copied into the application folder and then removed
-                // from temp. The returned path stays the temp path.
+                // from temp. The returned path is the copy's.
                 if (result.IsNotEmpty())
                 {
                     var workingPath = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
@@ -212,6 +212,8 @@ namespace DraraRel.WindowsAgent.Clients
                     {
                         await _fileManager.DeleteFileAsync(result);
                     }
+
+                    result = destFilePath;
                 }
             }
             catch (Exception e)

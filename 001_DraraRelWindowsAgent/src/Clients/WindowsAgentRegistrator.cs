@@ -110,14 +110,14 @@ namespace DraraRel.WindowsAgent.Clients
                         break;
                     }
                     
-                    // An invalid key clears ClientId, so the next loop pass sends the request
-                    // again with an empty ClientId. The loop ends only on success or a
-                    // ClientException.
+                    // An invalid key clears ClientId and hands over to a normal registration,
+                    // whose result ends the reactivation.
                     if (reactivateClientResponse.Invalid)
                     {
                         _logger.Info("Invalid secret key for reactivation, using normal registration");
                         _windowsRegistry.SetKeyValue("ClientId", string.Empty);
                         _windowsRegistry.SetKeyValue("Registered", "0");
+                        return RegisterClient();
                     }
                     else
                     {

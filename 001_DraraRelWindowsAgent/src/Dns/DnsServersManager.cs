@@ -267,9 +267,9 @@ namespace DraraRel.WindowsAgent.Dns
                     {
                         if (retryInBackground)
                         {
-                            // The lambda uses mo after the using block has disposed it, so reading
-                            // SettingID there depends on what a disposed object still returns.
-                            ThreadPool.QueueUserWorkItem((o) => SetDnsServersOnProblematicInterface(protocol, mo["SettingID"] as string, dhcpNetworkHint, servers));
+                            // SettingID is read here, before the using block disposes mo.
+                            var settingId = mo["SettingID"] as string;
+                            ThreadPool.QueueUserWorkItem((o) => SetDnsServersOnProblematicInterface(protocol, settingId, dhcpNetworkHint, servers));
                         }
 
                         return false;
@@ -306,10 +306,13 @@ namespace DraraRel.WindowsAgent.Dns
             try
             {
                 _logger.Debug("=> Calling methods to restart interface ...");
-                // Disable and Enable run in this order; if Disable throws, Enable is skipped and
-                // the adapter can stay down.
-                mo.InvokeMethod("Disable", null, null);
-                mo.InvokeMethod("Enable", null, null);
+                // Disable and Enable are methods of the adapter that the configuration belongs to.
+                // They run in this order; if Disable throws, Enable is skipped and the adapter can
+                // stay down.
+                using var related = mo.GetRelated("Win32_NetworkAdapter");
+                var adapter = related.OfType<ManagementObject>().First();
+                adapter.InvokeMethod("Disable", null, null);
+                adapter.InvokeMethod("Enable", null, null);
                 _logger.Debug("=> Interface restart done");
             }
             catch (Exception e)

@@ -17,9 +17,8 @@ namespace DraraRel.WindowsAgent.Extensions
                 return string.Empty;
             }
 
-            // Dots are trimmed before whitespace, so " .a.com. " keeps its inner dot and becomes
-            // ".a.com", not "a.com".
-            return @this.Trim(new[] { '.' }).Trim().ToLowerInvariant();
+            // Whitespace is trimmed before and after the dots, so " .a.com. " becomes "a.com".
+            return @this.Trim().Trim(new[] { '.' }).Trim().ToLowerInvariant();
         }
 
         public static string CleanDomainEnd(this string @this)

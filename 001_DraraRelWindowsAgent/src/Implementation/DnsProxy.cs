@@ -1767,8 +1767,9 @@ namespace DraraRel.WindowsAgent.Implementation
                         };
 
                         // ipconfig /renew is started without waiting for it to finish, so the scan
-                        // continues at once, and any error starting it is ignored.
-                        var proccess = Process.Start(info);
+                        // continues at once, and any error starting it is ignored. Only the handle
+                        // is released.
+                        using var proccess = Process.Start(info);
                         Logger.Info("Renewed IP configuration ...");
                     }
                     catch

@@ -72,6 +72,7 @@ namespace DraraRel.WindowsAgent.Utils
                     // Unexpected error
                     throw;
                 }
+                ex.Response.Close();
             }
 
             // Process command
@@ -142,11 +143,13 @@ namespace DraraRel.WindowsAgent.Utils
                     // Bad request, missing data on registration
                     case 400:
                         ret.Errors = new List<string>(new[] { "Missing data in registration request" });
+                        response2.Close();
                         return ret;
 
                     // Invalid network key
                     case 404:
                         ret.Errors = new List<string>(new[] { "Invalid site secret key" });
+                        response2.Close();
                         return ret;
 
                     // API returns validation errors
@@ -206,7 +209,7 @@ namespace DraraRel.WindowsAgent.Utils
                         // Only send hostname and os if customer did not send request GDPR
                         hostname = gdprHost,
                         platform_info = Environment.OSVersion.ToString(),
-                        os = (string.IsNullOrEmpty(osCaption) ? null : osCaption),
+                        os = (gdpr || string.IsNullOrEmpty(osCaption) ? null : osCaption),
 
                         auto_update_pgp_verification = !Config.ServiceName.Contains("DraraRel"),
                         architecture = (Environment.Is64BitOperatingSystem ? "x86_64" : "x86"),
@@ -336,6 +339,7 @@ namespace DraraRel.WindowsAgent.Utils
                     // Unexpected error
                     throw;
                 }
+                ex.Response.Close();
             }
 
             // Process command

@@ -13,7 +13,10 @@ namespace DraraRel.WindowsAgent.Utils
         {
             using (var searcher = new ManagementObjectSearcher(query))
             {
-                return Task.Run(() => searcher.Get().OfType<ManagementObject>().FirstOrDefault()).Result;
+                using (var managementObjectCollection = Task.Run(() => searcher.Get()).Result)
+                {
+                    return managementObjectCollection.OfType<ManagementObject>().FirstOrDefault();
+                }
             }
         }
 
@@ -21,7 +24,10 @@ namespace DraraRel.WindowsAgent.Utils
         {
             using (var searcher = new ManagementObjectSearcher(scope, query))
             {
-                return Task.Run(() => searcher.Get().OfType<ManagementObject>().FirstOrDefault()).Result;
+                using (var managementObjectCollection = Task.Run(() => searcher.Get()).Result)
+                {
+                    return managementObjectCollection.OfType<ManagementObject>().FirstOrDefault();
+                }
             }
         }
 

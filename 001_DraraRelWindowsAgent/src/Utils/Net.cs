@@ -102,7 +102,7 @@ namespace DraraRel.WindowsAgent.Utils {
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
                     Arguments = "/flushdns"
-                });
+                })?.Dispose();
             }
             catch (Exception) {}
         }

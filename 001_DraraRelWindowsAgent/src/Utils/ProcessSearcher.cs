@@ -7,10 +7,10 @@ namespace DraraRel.WindowsAgent.Utils
     {
         public int? FindExplorerProcessId(int sessionId)
         {
-            using (var process = Process.GetProcessesByName("explorer").FirstOrDefault(o => o.SessionId == sessionId))
-            {
-                return process?.Id;
-            }
+            var processes = Process.GetProcessesByName("explorer");
+            var id = processes.FirstOrDefault(o => o.SessionId == sessionId)?.Id;
+            System.Array.ForEach(processes, o => o.Dispose());
+            return id;
         }
     }
 }

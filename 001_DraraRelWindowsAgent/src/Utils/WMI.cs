@@ -532,7 +532,7 @@ namespace DraraRel.WindowsAgent.Utils
                 Logger.Debug("Failed to get DNS suffix search order for interface", ex);
             }
 
-            list = list.Distinct().ToList().ConvertAll(d => d.ToLowerInvariant().TrimEnd('.').TrimStart('.').Trim());
+            list = list.Distinct().ToList().ConvertAll(d => d.ToLowerInvariant().Trim().TrimEnd('.').TrimStart('.').Trim());
             if (list.Count > 0)
             {
                 ret = list.ToArray();
@@ -583,7 +583,7 @@ namespace DraraRel.WindowsAgent.Utils
                 Logger.Debug("Failed to get DNS domains suffixes for interface", ex);
             }
 
-            list = list.Distinct().ToList().ConvertAll(d => d.ToLowerInvariant().TrimEnd('.').TrimStart('.').Trim());
+            list = list.Distinct().ToList().ConvertAll(d => d.ToLowerInvariant().Trim().TrimEnd('.').TrimStart('.').Trim());
             if (list.Count > 0)
             {
                 ret = list.ToArray();
@@ -817,15 +817,16 @@ namespace DraraRel.WindowsAgent.Utils
                     Arguments = string.Format("interface {0} set dns {1}", proto, index)
                 };
 
+                bool succeeded = true;
                 if (servers == null || servers.Length == 0)
                 {
                     info.Arguments = string.Format("{0} dhcp", info.Arguments);
-                    Process.Start(info);
+                    succeeded &= RunNetSh(info);
                 }
                 else if (servers.Length == 1)
                 {
                     info.Arguments = string.Format("{0} static {1} primary", info.Arguments, servers[0]);
-                    Process.Start(info);
+                    succeeded &= RunNetSh(info);
                 }
                 else
                 {
@@ -836,17 +837,17 @@ namespace DraraRel.WindowsAgent.Utils
                         if (i == 0)
                         {
                             info.Arguments = string.Format("{0} static {1} primary", primaryArgs, servers[i]);
-                            Process.Start(info);
+                            succeeded &= RunNetSh(info);
                         }
                         else
                         {
                             info.Arguments = string.Format("{0} {1} index={2}", baseArgs, servers[i], i + 1);
-                            Process.Start(info);
+                            succeeded &= RunNetSh(info);
                         }
                     }
                 }
 
-                ret = true;
+                ret = succeeded;
 
                 if (!string.IsNullOrEmpty(dhcpNetworkHint))
                 {
@@ -870,6 +871,18 @@ namespace DraraRel.WindowsAgent.Utils
             }
 
             return ret;
+        }
+
+        /// <summary>
+        ///     Runs one netsh command to its end, so the next one sees its change; true when it exited with 0
+        /// </summary>
+        private static bool RunNetSh(ProcessStartInfo info)
+        {
+            using (Process process = Process.Start(info))
+            {
+                process.WaitForExit();
+                return process.ExitCode == 0;
+            }
         }
 
         [SuppressMessage("Microsoft.Globalization", "CA1305:SpecifyIFormatProvider", MessageId = "System.UInt32.Parse(System.String)", Justification = "No need to set IFormatProvider")]
@@ -914,8 +927,10 @@ namespace DraraRel.WindowsAgent.Utils
                             if (setRet == 1uL)
                             {
                                 Logger.Debug("=> Calling methods to restart interface ...");
-                                mo.InvokeMethod("Disable", null, null);
-                                mo.InvokeMethod("Enable", null, null);
+                                using ManagementObjectCollection related = mo.GetRelated("Win32_NetworkAdapter");
+                                ManagementObject adapter = related.Cast<ManagementObject>().First();
+                                adapter.InvokeMethod("Disable", null, null);
+                                adapter.InvokeMethod("Enable", null, null);
                                 Logger.Debug("=> Interface restart done");
                             }
 
@@ -1030,7 +1045,7 @@ namespace DraraRel.WindowsAgent.Utils
                         RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
                                                                   RegistryView.Default))
                     {
-                        RegistryKey adapterKey = Registry.LocalMachine.OpenSubKey(path, false);
+                        using RegistryKey adapterKey = Registry.LocalMachine.OpenSubKey(path, false);
                         if (adapterKey != null)
                         {
                             counter = maxRetries;
@@ -1067,7 +1082,7 @@ namespace DraraRel.WindowsAgent.Utils
                     RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
                                                               RegistryView.Default))
                 {
-                    RegistryKey adapterKey = Registry.LocalMachine.OpenSubKey(path, false);
+                    using RegistryKey adapterKey = Registry.LocalMachine.OpenSubKey(path, false);
                     if (adapterKey != null)
                     {
                         Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + path, "NameServer", servers == null ? string.Empty : string.Join(",", servers));
@@ -1261,7 +1276,7 @@ namespace DraraRel.WindowsAgent.Utils
             {
                 List<string> tmpList = ipProperties.DnsSuffix.Split(',').ToList();
                 ret.InterfaceDnsSuffixes = tmpList.Distinct().ToList()
-                    .ConvertAll(d => d.ToLowerInvariant().TrimEnd('.').TrimStart('.').Trim())
+                    .ConvertAll(d => d.ToLowerInvariant().Trim().TrimEnd('.').TrimStart('.').Trim())
                     .ToArray();
 
                 allSuffixes.AddRange(ret.InterfaceDnsSuffixes);

@@ -190,7 +190,7 @@ namespace DraraRel.WindowsAgent.Utils
             var value = def;
             try
             {
-                value = (string)Registry.GetValue(path, key, def);
+                value = (string)Registry.GetValue(path, key, def) ?? def;
             }
             catch (Exception)
             {

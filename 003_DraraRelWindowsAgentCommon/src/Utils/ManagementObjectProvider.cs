@@ -13,7 +13,8 @@ namespace DraraRel.WindowsAgent.Common.Utils
         {
             using var searcher = new ManagementObjectSearcher(query);
             // The query runs on a pool thread, and .Result blocks the caller until it returns.
-            return Task.Run(() => searcher.Get().OfType<ManagementObject>().FirstOrDefault()).Result;
+            using var mosCollection = Task.Run(() => searcher.Get()).Result;
+            return mosCollection.OfType<ManagementObject>().FirstOrDefault();
         }
 
         public IEnumerable<ManagementObject> FindManagementObjects(string scope, string query)

@@ -7,14 +7,14 @@ namespace DraraRel.WindowsAgent.Common.Utils
     {
         public int? FindExplorerProcessId(int sessionId)
         {
-            // Only the first explorer in the session is taken, and the remaining Process objects
-            // from the array are not disposed.
-            using (var process = Process.GetProcessesByName("explorer").FirstOrDefault(o => o.SessionId == sessionId))
-            {
-                // Returns null when the session has no explorer running, for example before the
-                // shell starts.
-                return process?.Id;
-            }
+            // Only the first explorer in the session is taken; every Process object from the
+            // array is disposed.
+            var processes = Process.GetProcessesByName("explorer");
+            // Returns null when the session has no explorer running, for example before the
+            // shell starts.
+            var id = processes.FirstOrDefault(o => o.SessionId == sessionId)?.Id;
+            System.Array.ForEach(processes, o => o.Dispose());
+            return id;
         }
 
         public int FindECurrentProcessId()

@@ -75,8 +75,8 @@ namespace DraraRel.WindowsAgent.Common.WindowsRegistries
             try
             {
                 // The cast throws for a value that is not a string, and that error is swallowed
-                // unless raiseException is set.
-                return (string)Registry.GetValue(keyPath, keyName, defaultValue);
+                // unless raiseException is set. A missing key gives the default too.
+                return (string)Registry.GetValue(keyPath, keyName, defaultValue) ?? defaultValue;
             }
             catch
             {

@@ -66,21 +66,23 @@ namespace DraraRel.WindowsAgent.Tests.Agent
             Assert.Equal("-1", host.GetRegistry("Address"));
         }
 
-        [Fact]
-        public void Known_client_left_unregistered_is_reactivated_under_its_id()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void Client_left_unregistered_is_reactivated_under_its_id_or_registered_anew_when_the_api_does_not_know_it(bool known)
         {
             using var host = new AgentHost();
             var clientId = Guid.NewGuid().ToString();
             Directory.CreateDirectory(Path.Combine(host.Folder, "api"));
             File.WriteAllText(Path.Combine(host.Folder, "api", "state.json"),
-                new JObject { ["clients"] = new JObject { [clientId] = new JObject { ["secret_key"] = "SITE-SECRET-1", ["syncs"] = new JArray() } }, ["users"] = new JObject() }.ToString());
+                new JObject { ["clients"] = known ? new JObject { [clientId] = new JObject { ["secret_key"] = "SITE-SECRET-1", ["syncs"] = new JArray() } } : new JObject(), ["users"] = new JObject() }.ToString());
             host.SetRegistry("ClientId", clientId);
             host.SetRegistry("Registered", "0");
             host.StartApi();
             host.StartAgent();
 
             Assert.True(host.WaitFor(() => host.GetRegistry("Registered") == "1" && host.GetRegistry("LastApiSync") != null), host.AgentOutput);
-            Assert.Equal(clientId, host.GetRegistry("ClientId"));
+            Assert.Equal(known, clientId == host.GetRegistry("ClientId"));
             host.StopAgent();
         }
     

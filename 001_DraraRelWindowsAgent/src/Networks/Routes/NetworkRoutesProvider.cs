@@ -105,8 +105,8 @@ namespace DraraRel.WindowsAgent.Networks.Routes
                     // that case the matching protocol is flagged for a forced restore.
                     if (interfaceInfo.DnsServers.IsNotEmpty() && listeningAddress.Contains(interfaceInfo.DnsServers.First()))
                     {
-                        info.ForceIpv4Restore = interfaceInfo.InterfaceProtocol == InterfaceProtocolType.Ipv4;
-                        info.ForceIpv6Restore = interfaceInfo.InterfaceProtocol == InterfaceProtocolType.Ipv6;
+                        info.ForceIpv4Restore |= interfaceInfo.InterfaceProtocol == InterfaceProtocolType.Ipv4;
+                        info.ForceIpv6Restore |= interfaceInfo.InterfaceProtocol == InterfaceProtocolType.Ipv6;
                     }
                 }
             }
@@ -237,7 +237,7 @@ namespace DraraRel.WindowsAgent.Networks.Routes
                 const string ipv4 = "0.0.0.0/0";
                 const string ipv6 = "::/0";
                 var netRouteManagementObjects = _managementObjectProvider.GetManagementObjects("\\\\.\\ROOT\\StandardCimv2:MSFT_NetRoute");
-                return netRouteManagementObjects.OfType<ManagementObject>().Select(o => new MSFTNetRoute(o)).Where(o => o.DestinationPrefix.IsNotEmpty() && (o.DestinationPrefix.StartsWith(ipv4) || o.DestinationPrefix.StartsWith(ipv6)));
+                return netRouteManagementObjects.OfType<ManagementObject>().Select(o => new MSFTNetRoute(o)).Where(o => o.DestinationPrefix.IsNotEmpty() && (o.DestinationPrefix.StartsWith(ipv4) || o.DestinationPrefix.StartsWith(ipv6))).ToList();
             }
             catch (Exception ex)
             {
@@ -253,7 +253,7 @@ namespace DraraRel.WindowsAgent.Networks.Routes
             {
                 var managementObjects = _managementObjectProvider.FindManagementObjects("root\\CIMV2", "SELECT * FROM Win32_IP4RouteTable");
                 // In this table a default route has the destination 0.0.0.0.
-                return managementObjects.OfType<ManagementObject>().Select(o => new Win32IP4RouteTable(o)).Where(o => o.Destination == "0.0.0.0");
+                return managementObjects.OfType<ManagementObject>().Select(o => new Win32IP4RouteTable(o)).Where(o => o.Destination == "0.0.0.0").ToList();
             }
             catch (Exception ex)
             {
