@@ -122,7 +122,8 @@ namespace DraraRel.WindowsAgent.Tests.Agent
         [Theory]
         [InlineData("vendor", true)]
         [InlineData("foreign", false)]
-        public void Auto_update_installs_an_offered_package_only_when_its_signer_is_a_configured_issuer(string signer, bool installed)
+        [InlineData("tampered", false)]
+        public void Auto_update_installs_an_offered_package_only_when_its_signer_is_a_configured_issuer_and_it_is_unchanged(string signer, bool installed)
         {
             using var host = new AgentHost();
             host.AgentSettings["AutoUpdateInterval"] = "1";
@@ -130,6 +131,13 @@ namespace DraraRel.WindowsAgent.Tests.Agent
             var tool = Path.Combine(Path.GetDirectoryName(typeof(BackgroundJobTests).Assembly.Location), "DraraRelDiagnostics.exe");
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Path.Combine(AgentHost.Root, "stubs/api-server/sign_package.sh"),
                 $"\"{Path.GetDirectoryName(package)}\" \"{tool}\" DraraRelAgentUpdate.msi {signer}") { UseShellExecute = false }).WaitForExit();
+            if (signer == "tampered")
+            {
+                // One byte of the signed code changed after signing; signature and certificate stay.
+                var bytes = File.ReadAllBytes(package);
+                bytes[0x300] ^= 1;
+                File.WriteAllBytes(package, bytes);
+            }
             host.ApiSettings["update"] = "DraraRelAgentUpdate.msi";
             host.StartApi();
             host.StartResolver();
