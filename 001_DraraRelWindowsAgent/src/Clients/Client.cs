@@ -63,7 +63,7 @@ namespace DraraRel.WindowsAgent.Clients
 
                 // Any value other than empty or "0" counts as registered; IsReactivationNeeded is
                 // its exact negation for a valid client.
-                if (isRegistered.IsEmpty() || isRegistered == "0")
+                if (isRegistered.IsEmpty() || isRegistered == ClientRegistrationState.NotRegistered)
                 {
                     return false;
                 }
@@ -82,7 +82,7 @@ namespace DraraRel.WindowsAgent.Clients
                 }
                 string isRegistered = _windowsRegistry.GetKeyValue("Registered", false);
             
-                if (isRegistered.IsNotEmpty() && isRegistered != "0")
+                if (isRegistered.IsNotEmpty() && isRegistered != ClientRegistrationState.NotRegistered)
                 {
                     return false;
                 }

@@ -467,7 +467,7 @@ namespace DraraRel.WindowsAgent.Clients
                 {
                     // Re-applied only when something is listening on port 53. This avoids pointing
                     // DNS at a proxy that is not listening.
-                    if (!NetworkHasProxyAddress(groups[interfaceIndex]) && _networkAdapterProvider.GetListeningAddress(53).IsNotEmpty())
+                    if (!NetworkHasProxyAddress(groups[interfaceIndex]) && _networkAdapterProvider.GetListeningAddress((int)DnsPort.Default).IsNotEmpty())
                     {
                         _logger.Info(
                             $"DNS Servers of interface {groups[interfaceIndex].First().Name} (#{groups[interfaceIndex].First().Index}) changed manually and do not contain the proxy address, resetting DNS servers to the proxy address");
@@ -789,14 +789,14 @@ namespace DraraRel.WindowsAgent.Clients
                     // pointing at the proxy.
                     isProxyV6 = interfaceInfo.DnsServers.IsNotEmpty() && (
                                   listeningAddresses.Contains(interfaceInfo.DnsServers.First()) ||
-                                  interfaceInfo.DnsServers.First() == "::1" ||
-                                  interfaceInfo.DnsServers.First() == "0:0:0:0:0:0:0:1");
+                                  interfaceInfo.DnsServers.First() == LoopbackIp.Ipv6Short ||
+                                  interfaceInfo.DnsServers.First() == LoopbackIp.Ipv6Long);
                 }
                 else
                 {
                     isProxyV4 = interfaceInfo.DnsServers.IsNotEmpty() && (
                                   listeningAddresses.Contains(interfaceInfo.DnsServers.First()) ||
-                                  interfaceInfo.DnsServers.First() == "127.0.0.0");
+                                  interfaceInfo.DnsServers.First() == LoopbackIp.Ipv4);
                 }
             }
 
@@ -810,7 +810,7 @@ namespace DraraRel.WindowsAgent.Clients
             foreach (var interfaceInfo in interfaceInfos)
             {
                 var address = GetListeningAddress(interfaceInfo);
-                var loopback = (interfaceInfo.InterfaceProtocol == InterfaceProtocolType.Ipv4 ? "127.0.0.0" : "::1");
+                var loopback = (interfaceInfo.InterfaceProtocol == InterfaceProtocolType.Ipv4 ? LoopbackIp.Ipv4 : LoopbackIp.Ipv6Short);
                 _logger.Info(
                     $"Setting {interfaceInfo.InterfaceProtocol.ToIpString()} DNS servers to {(address.IsNotEmpty() ? address : loopback)} for interface {interfaceInfo.Name} (#{interfaceInfo.Index}) ...");
 

@@ -105,7 +105,7 @@ namespace DraraRel.WindowsAgent.Clients
                     var reactivateClientResponse = Task.Run(async () => await _client.ReactivateAsync()).Result;
                     if (reactivateClientResponse.Success)
                     {
-                        _windowsRegistry.SetKeyValue("Registered", "1");
+                        _windowsRegistry.SetKeyValue("Registered", ClientRegistrationState.Registered);
                         _logger.Info("Client reactivation done");
                         break;
                     }
@@ -116,7 +116,7 @@ namespace DraraRel.WindowsAgent.Clients
                     {
                         _logger.Info("Invalid secret key for reactivation, using normal registration");
                         _windowsRegistry.SetKeyValue("ClientId", string.Empty);
-                        _windowsRegistry.SetKeyValue("Registered", "0");
+                        _windowsRegistry.SetKeyValue("Registered", ClientRegistrationState.NotRegistered);
                         return RegisterClient();
                     }
                     else
@@ -160,7 +160,7 @@ namespace DraraRel.WindowsAgent.Clients
                     if (registerClientResponse.Success)
                     {
                         _windowsRegistry.SetKeyValue("ClientId", registerClientResponse.ClientId);
-                        _windowsRegistry.SetKeyValue("Registered", "1");
+                        _windowsRegistry.SetKeyValue("Registered", ClientRegistrationState.Registered);
                         _logger.Info("Client automatic registration done");
                         break;
                     }

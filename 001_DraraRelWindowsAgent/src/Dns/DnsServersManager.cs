@@ -1,4 +1,5 @@
 using ARSoft.Tools.Net.Dns;
+using DraraRel.WindowsAgent.Common.Dns;
 using DraraRel.WindowsAgent.Common.Extensions;
 using DraraRel.WindowsAgent.Common.Utils;
 using DraraRel.WindowsAgent.Common.WindowsRegistries;
@@ -155,7 +156,7 @@ namespace DraraRel.WindowsAgent.Dns
             // null or an empty list passes through and means DHCP.
             if (servers.IsNotEmpty() && servers.Count() == 1 && servers.First().IsEmpty())
             {
-                servers = protocol == InterfaceProtocolType.Ipv6 ? new[] { "::1" } : new[] { "127.0.0.0" };
+                servers = protocol == InterfaceProtocolType.Ipv6 ? new[] { LoopbackIp.Ipv6Short } : new[] { LoopbackIp.Ipv4 };
             }
 
             return servers;
@@ -396,7 +397,7 @@ namespace DraraRel.WindowsAgent.Dns
                     var nameServers = nameServer.ToList(',');
                     // Only hint values that already point at a listening or loopback address are
                     // overwritten; user values that point elsewhere stay as they are.
-                    if (nameServers.IsIntersect(listeningAddresses) || nameServers.Contains("127.0.0.0") || nameServers.Contains("::1") || nameServers.Contains("0:0:0:0:0:0:0:1"))
+                    if (nameServers.IsIntersect(listeningAddresses) || nameServers.Contains(LoopbackIp.Ipv4) || nameServers.Contains(LoopbackIp.Ipv6Short) || nameServers.Contains(LoopbackIp.Ipv6Long))
                     {
                         try
                         {
@@ -468,7 +469,7 @@ namespace DraraRel.WindowsAgent.Dns
                     {
                         var nameServers = _windowsRegistry.GetString(keyPath, valueName, string.Empty, false).ToList(',');
                         var listeningAddresses = _configuration.ListeningAddresses(protocol);
-                        if (nameServers.IsIntersect(listeningAddresses) || nameServers.Contains("127.0.0.0") || nameServers.Contains("::1") || nameServers.Contains("0:0:0:0:0:0:0:1"))
+                        if (nameServers.IsIntersect(listeningAddresses) || nameServers.Contains(LoopbackIp.Ipv4) || nameServers.Contains(LoopbackIp.Ipv6Short) || nameServers.Contains(LoopbackIp.Ipv6Long))
                         {
                             var nameServer = servers.IsNotEmpty() ? string.Join(",", servers) : string.Empty;
                             _windowsRegistry.SetString(keyPath, valueName, nameServer);

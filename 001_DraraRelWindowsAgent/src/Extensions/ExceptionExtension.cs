@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DraraRel.WindowsAgent.Exceptions;
+using DraraRel.WindowsAgent.Windows;
+using DraraRel.WindowsAgent.WindowsRegistries;
 
 namespace DraraRel.WindowsAgent.Extensions
 {
@@ -28,19 +30,19 @@ namespace DraraRel.WindowsAgent.Extensions
             // included.
             if (@this is ClientException)
             {
-                return 1010;
+                return (int)ExitErrorCode.ERROR_BADKEY;
             }
 
-            return 59;
+            return (int)ExitErrorCode.ERROR_UNEXP_NET_ERR;
         }
 
         public static string ToAddressStatus(this Exception @this)
         {
             if (@this is ClientException)
             {
-                return "-1";
+                return AddressStatus.ClientFailure;
             }
-            return "-2";
+            return AddressStatus.OtherFailure;
         }
     }
 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.NetworkInformation;
+using DraraRel.WindowsAgent.Common.Dns;
 using DraraRel.WindowsAgent.Common.Extensions;
 using DraraRel.WindowsAgent.Networks.Interfaces;
 
@@ -69,9 +70,9 @@ namespace DraraRel.WindowsAgent.Routes
       // returned.
       return (!Dhcp && DnsServers.IsNotEmpty()
           && !listeningAddresses.Contains(DnsServers.First())
-          && DnsServers.First() != "127.0.0.0"
-          && DnsServers.First() != "::1"
-          && DnsServers.First() != "0:0:0:0:0:0:0:1")
+          && DnsServers.First() != LoopbackIp.Ipv4
+          && DnsServers.First() != LoopbackIp.Ipv6Short
+          && DnsServers.First() != LoopbackIp.Ipv6Long)
           ? DnsServers
           : null;
     }

@@ -14,10 +14,10 @@ namespace DraraRel.WindowsAgent.Dns.Edns0
         /// Private-use EDNS option codes the filtering service reads; changing a value makes the
         /// service stop recognising that field.
         /// </summary>
-        private const EDnsOptionType LocalIpAddressOptionType = (EDnsOptionType)65005;
-        private const EDnsOptionType LocalIpv6AddressOptionType = (EDnsOptionType)65006;
-        private const EDnsOptionType HostInfoOptionType = (EDnsOptionType)65012;
-        private const EDnsOptionType SourceMacAddressOptionType = (EDnsOptionType)65013;
+        private const EDnsOptionType LocalIpAddressOptionType = (EDnsOptionType)EDns0LocalOptionType.IpV4Address;
+        private const EDnsOptionType LocalIpv6AddressOptionType = (EDnsOptionType)EDns0LocalOptionType.IpV6Address;
+        private const EDnsOptionType HostInfoOptionType = (EDnsOptionType)EDns0LocalOptionType.ClientId;
+        private const EDnsOptionType SourceMacAddressOptionType = (EDnsOptionType)EDns0LocalOptionType.ClientMac;
 
         private readonly IConfiguration _configuration;
         private readonly IWindowsRegistry _windowsRegistry;

@@ -168,7 +168,7 @@ namespace DraraRel.WindowsAgent.Networks.Routes
             // sees null.
             routeInterface.DnsServers = dnsServersManager.GetDnsServers(routeInterface.Index, routeInterface.InterfaceProtocol) ?? Enumerable.Empty<string>();
             // Unset server slots come back as the all-zero IPv4 address and are dropped here.
-            routeInterface.DnsServers = routeInterface.DnsServers.Where(o => o != "0.0.0.0");
+            routeInterface.DnsServers = routeInterface.DnsServers.Where(o => o != NetworkAddress.EmptyIpv4);
             routeInterface.Dhcp = routeInterface.NameServer.IsEmpty(); 
         }
 
