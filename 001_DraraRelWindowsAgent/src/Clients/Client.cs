@@ -98,7 +98,7 @@ namespace DraraRel.WindowsAgent.Clients
                 string clientId = _windowsRegistry.GetKeyValue("ClientId", false);
                 // An empty string or a value that is not a GUID makes the client invalid, which
                 // forces a fresh registration.
-                return clientId.IsNotEmpty() && Guid.TryParse(clientId, out var clientGuid);
+                return clientId.IsNotEmpty() && Guid.TryParse(clientId, out _);
             }
         }
 
@@ -358,7 +358,7 @@ namespace DraraRel.WindowsAgent.Clients
 
             // Returns null when there is no user info, when the API fails, or when it answers
             // without success.
-            return response == null || !response.Success ? (int?)null : response.UserId;
+            return response == null || !response.Success ? null : response.UserId;
         }
     }
 }

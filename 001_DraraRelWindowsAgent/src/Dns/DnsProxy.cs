@@ -92,7 +92,7 @@ namespace DraraRel.WindowsAgent.Dns
                 try
                 {
                     var server = new DnsServer(IPAddress.Parse(address), 10, 10, (int)DnsPort.Default);
-                    server.QueryReceived += protocol == InterfaceProtocolType.Ipv4 ? (AsyncEventHandler<QueryReceivedEventArgs>)OnQueryReceivedIpv4 : OnQueryReceivedIpv6;
+                    server.QueryReceived += protocol == InterfaceProtocolType.Ipv4 ? OnQueryReceivedIpv4 : OnQueryReceivedIpv6;
                     server.ExceptionThrown += OnExceptionThrown;
                     _logger.Debug($"Starting {protocol.ToIpString()} proxy at {address} ...");
                     server.Start();

@@ -250,8 +250,7 @@ namespace DraraRel.WindowsAgent.Dns
 
         private static bool IsIpAddress(string server)
         {
-            IPAddress address;
-            return server != null && IPAddress.TryParse(server, out address);
+            return server != null && IPAddress.TryParse(server, out _);
         }
 
         private bool SetDnsServersWin32NetworkAdapterConfiguration(int index, InterfaceProtocolType protocol, IEnumerable<string> servers, string dhcpNetworkHint, bool retryInBackground)
