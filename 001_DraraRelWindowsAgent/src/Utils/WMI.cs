@@ -76,25 +76,25 @@ namespace DraraRel.WindowsAgent.Utils
             {
                 byte by = resultHash[b];
 
-                int nibONIValue = by & 0xf;
-                int nibOTValue = (by >> 4) & 0xf;
+                int lowNibble = by & 0xf;
+                int highNibble = (by >> 4) & 0xf;
 
-                if (nibOTValue > 9)
+                if (highNibble > 9)
                 {
-                    result.Append(((char)(nibOTValue - 0xA + 0x41)).ToString(CultureInfo.InvariantCulture));
+                    result.Append(((char)(highNibble - 0xA + 0x41)).ToString(CultureInfo.InvariantCulture));
                 }
                 else
                 {
-                    result.Append(((char)(nibOTValue + 0x30)).ToString(CultureInfo.InvariantCulture));
+                    result.Append(((char)(highNibble + 0x30)).ToString(CultureInfo.InvariantCulture));
                 }
 
-                if (nibONIValue > 9)
+                if (lowNibble > 9)
                 {
-                    result.Append(((char)(nibONIValue - 0xA + 0x41)).ToString(CultureInfo.InvariantCulture));
+                    result.Append(((char)(lowNibble - 0xA + 0x41)).ToString(CultureInfo.InvariantCulture));
                 }
                 else
                 {
-                    result.Append(((char)(nibONIValue + 0x30)).ToString(CultureInfo.InvariantCulture));
+                    result.Append(((char)(lowNibble + 0x30)).ToString(CultureInfo.InvariantCulture));
                 }
             }
 
