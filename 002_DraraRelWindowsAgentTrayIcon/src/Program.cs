@@ -3,18 +3,19 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using DraraRel.WindowsAgent.TrayIcon.Configurations;
+using DraraRel.WindowsAgent.TrayIcon.TrayIcons;
 using Unity;
 
 namespace DraraRel.WindowsAgent.TrayIcon
 {
   public class ApplicationRunner : IApplicationRunner
   {
-    private readonly DraraRel.WindowsAgent.TrayIcon.TrayIcons.ITrayIconChecker _trayIconChecker;
-    private readonly DraraRel.WindowsAgent.TrayIcon.TrayIcons.ITrayIconContext _trayIconContext;
+    private readonly ITrayIconChecker _trayIconChecker;
+    private readonly ITrayIconContext _trayIconContext;
 
     public ApplicationRunner(
-      DraraRel.WindowsAgent.TrayIcon.TrayIcons.ITrayIconChecker trayIconChecker,
-      DraraRel.WindowsAgent.TrayIcon.TrayIcons.ITrayIconContext trayIconContext)
+      ITrayIconChecker trayIconChecker,
+      ITrayIconContext trayIconContext)
     {
       _trayIconChecker = trayIconChecker;
       _trayIconContext = trayIconContext;

@@ -268,11 +268,9 @@ namespace DraraRel.WindowsAgent.TrayIcon.TrayIcons
       var configContent = await _fileManager.ReadAllTextAsync(serviceFileName);
       var config = XDocument.Parse(configContent);
 
-      var logFileValue = config.Descendants("file")
+      return config.Descendants("file")
         .FirstOrDefault()?
         .Attribute("value")?.Value;
-
-      return logFileValue;
     }
 
     private async void UpdateInfo(object sender, ElapsedEventArgs e)
