@@ -244,7 +244,7 @@ namespace DraraRel.WindowsAgent.Common.Diagnostics
                 {
                     // Remaining KB times seconds per KB, for example 10240 bytes left at 0.1 gives
                     // 1 s.
-                    var estimateTime = (int)Math.Round(((e.TotalBytesToSend - e.BytesSent) / 1024) * uploadTime, 0);
+                    var estimateTime = (int)Math.Round(((e.TotalBytesToSend - e.BytesSent) / UPLOAD_TEST_DATA_SIZE) * uploadTime, 0);
                     // Maps uploader percentage 0 to 100 onto the range 50 to 100; 50% gives 75.
                     var percentage = (int)Math.Round(startStepPercentage + ((100 - startStepPercentage) / 100.0 * e.Percentage), 0);
 

@@ -52,7 +52,7 @@ namespace DraraRel.WindowsAgent.Common.Dns
 
         public IDnsClientBase Create(IEnumerable<IPAddress> servers, int timeout, bool udpEnabled, bool tcpEnabled, bool reuseTcpEnabled, bool ignoreInconclusiveDNSResolution)
         {
-            return new DnsClient(servers, timeout, 53, _logger, ignoreInconclusiveDNSResolution)
+            return new DnsClient(servers, timeout, (int)DnsPort.Default, _logger, ignoreInconclusiveDNSResolution)
             {
                 IsUdpEnabled = udpEnabled,
                 IsTcpEnabled = tcpEnabled,
@@ -65,7 +65,7 @@ namespace DraraRel.WindowsAgent.Common.Dns
         /// </summary>
         public IDnsClientBase CreateOverTls(TlsUpstreamServer server, int timeout, bool reuseTcpEnabled, bool ignoreInconclusiveDNSResolution)
         {
-            return new DnsOverTlsClient(server, timeout, 853, _logger, ignoreInconclusiveDNSResolution)
+            return new DnsOverTlsClient(server, timeout, (int)DnsPort.Tls, _logger, ignoreInconclusiveDNSResolution)
             {
                 IsReuseTcpEnabled = reuseTcpEnabled
             };

@@ -6,6 +6,6 @@ namespace DraraRel.WindowsAgent.Common.Utils
     public interface IProcessSearcher
     {
         int? FindExplorerProcessId(int sessionId);
-        int FindECurrentProcessId();
+        int FindCurrentProcessId();
     }
 }

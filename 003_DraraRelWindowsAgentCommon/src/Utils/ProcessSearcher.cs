@@ -17,7 +17,7 @@ namespace DraraRel.WindowsAgent.Common.Utils
             return id;
         }
 
-        public int FindECurrentProcessId()
+        public int FindCurrentProcessId()
         {
             using (var proc = Process.GetCurrentProcess())
             {
