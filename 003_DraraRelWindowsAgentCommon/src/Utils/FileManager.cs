@@ -108,8 +108,7 @@ namespace DraraRel.WindowsAgent.Common.Utils
 
         public long FileSize(string filePath)
         {
-            var fileInfo = new FileInfo(filePath);
-            return fileInfo.Length;
+            return new FileInfo(filePath).Length;
         }
     }
 }

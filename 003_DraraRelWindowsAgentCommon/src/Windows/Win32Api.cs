@@ -46,14 +46,12 @@ namespace DraraRel.WindowsAgent.Common.Windows
                 {
                     // With several users signed in, the most recently active session is chosen.
                     var userInfo = userInfos.OrderByDescending(o => o.LastInputTime).First();
-                    var user = new UserAccount
+                    return new UserAccount
                     {
                         SessionId = (int)userInfo.SessionId,
                         Username = userInfo.UserName,
                         Domain = userInfo.Domain
                     };
-
-                    return user;
                 }
             }
 
@@ -74,14 +72,12 @@ namespace DraraRel.WindowsAgent.Common.Windows
                 using (dataHandler)
                 {
                     var userInfo = dataHandler.ToStructure<WTSApi32.WTSINFO>(dataSize);
-                    var user = new UserAccount
+                    return new UserAccount
                     {
                         SessionId = sessionId,
                         Username = userInfo.UserName,
                         Domain = userInfo.Domain
                     };
-
-                    return user;
                 }
             }
 

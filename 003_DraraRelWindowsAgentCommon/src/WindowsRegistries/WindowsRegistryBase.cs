@@ -121,15 +121,13 @@ namespace DraraRel.WindowsAgent.Common.WindowsRegistries
             var logonUserSid = GetString(sessionSubPath, "LoggedOnUserSID");
             var user = GetString(sessionSubPath, "LoggedOnSAMUser");
 
-            var win32UserAccount = new Win32UserAccount
+            return new Win32UserAccount
             {
                 SID = logonUserSid,
                 Domain = userAccount.Domain,
                 Caption = user,
                 Name = userAccount.Username
             };
-
-            return win32UserAccount;
         }
         #endregion
     }

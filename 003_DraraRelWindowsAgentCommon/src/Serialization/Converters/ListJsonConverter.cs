@@ -39,9 +39,7 @@ namespace DraraRel.WindowsAgent.Common.Serialization.Converters
 
             // The selection is lazy, and each element is converted only when the result is
             // enumerated.
-            var result = jToken.Select(o => o.Value<T>());
-
-            return result;
+            return jToken.Select(o => o.Value<T>());
         }
         #endregion
     }
