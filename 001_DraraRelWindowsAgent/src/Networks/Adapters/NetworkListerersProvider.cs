@@ -9,12 +9,11 @@ namespace DraraRel.WindowsAgent.Networks.Adapters
         public NetworkListeners GetActiveNetworkListerers(AddressFamily ipVersion)
         {
             var properties = IPGlobalProperties.GetIPGlobalProperties();
-            var listeners  = new NetworkListeners
+            return new NetworkListeners
             {
                 TcpListeners = properties.GetActiveTcpListeners().Where(o => o.AddressFamily == ipVersion),
                 UdpListeners = properties.GetActiveUdpListeners().Where(o => o.AddressFamily == ipVersion)
             };
-            return listeners;
         }
     }
 }
