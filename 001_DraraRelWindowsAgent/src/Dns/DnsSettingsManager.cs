@@ -50,7 +50,7 @@ namespace DraraRel.WindowsAgent.Dns
 
                 // Anything not starting with "v2|" is treated as the older semicolon-separated v1
                 // layout.
-                if (SettingsVersion(originalValues) == "v2")
+                if (SettingsVersion(originalValues) == ValueVersion.V2)
                 {
                     RestoreOriginalSettingsV2(originalValues, false, retryInBackground);
                 }
@@ -79,7 +79,7 @@ namespace DraraRel.WindowsAgent.Dns
             {
                 var originalValuesBackup = originalSettingsBackup.FromBase64();
 
-                if (SettingsVersion(originalValuesBackup) == "v2")
+                if (SettingsVersion(originalValuesBackup) == ValueVersion.V2)
                 {
                     RestoreOriginalSettingsV2(originalValuesBackup, true, retryInBackground);
                         
@@ -132,7 +132,7 @@ namespace DraraRel.WindowsAgent.Dns
             // The v2 layout is "v2|info|info|...". The first element is the marker, and entries
             // that fail to deserialize are dropped.
             var serializedInterfaceInfos = originalValues.ToList('|');
-            if (serializedInterfaceInfos.IsEmpty() || serializedInterfaceInfos.First() != "v2") return;
+            if (serializedInterfaceInfos.IsEmpty() || serializedInterfaceInfos.First() != ValueVersion.V2) return;
 
             // This is a lazy query, so each interface is deserialized only while it is being
             // enumerated.
@@ -275,7 +275,7 @@ namespace DraraRel.WindowsAgent.Dns
 
         public string SettingsVersion(string values)
         {
-            return !values.StartsWith("v2|") ? "v1" : "v2";
+            return !values.StartsWith("v2|") ? ValueVersion.V1 : ValueVersion.V2;
         }
 
         /// <summary>
