@@ -16,7 +16,7 @@ namespace DraraRel.WindowsAgent.Dns.Edns0
         /// </summary>
         private const EDnsOptionType LocalIpAddressOptionType = (EDnsOptionType)EDns0LocalOptionType.IpV4Address;
         private const EDnsOptionType LocalIpv6AddressOptionType = (EDnsOptionType)EDns0LocalOptionType.IpV6Address;
-        private const EDnsOptionType HostInfoOptionType = (EDnsOptionType)EDns0LocalOptionType.ClientId;
+        private const EDnsOptionType ClientIdOptionType = (EDnsOptionType)EDns0LocalOptionType.ClientId;
         private const EDnsOptionType SourceMacAddressOptionType = (EDnsOptionType)EDns0LocalOptionType.ClientMac;
 
         private readonly IConfiguration _configuration;
@@ -104,7 +104,7 @@ namespace DraraRel.WindowsAgent.Dns.Edns0
                 // when it is a byte array, and as null otherwise.
                 options.EDnsOptions.Options.Add(
                     new UnknownOption(
-                        HostInfoOptionType,
+                        ClientIdOptionType,
                         eDns0Info.HostInfo[EDns0LocalOptionType.ClientId] as byte[]));
 
                 SetEdns0RequesterLocalAddresses(requester, options, eDns0Info, fakeIpv4);
