@@ -117,12 +117,13 @@ namespace System.ServiceProcess
             ServiceRegistry.Host(service.ServiceName, Process.GetCurrentProcess().Id,
                 string.Join(" ", new[] { Process.GetCurrentProcess().MainModule.FileName }.Concat(command.Select(o => $"\"{o}\""))));
             var stoppedAt = DateTime.MaxValue;
+            var taken = 0L;
             service.StartService(command.Skip(1).ToArray());
 
             while (!service._stopped || DateTime.UtcNow - stoppedAt < TimeSpan.FromSeconds(2))
             {
                 Thread.Sleep(Poll);
-                foreach (var line in ServiceRegistry.TakeControls(control))
+                foreach (var line in ServiceRegistry.TakeControls(control, ref taken))
                 {
                     service.Control(line.Split(' '));
                 }
@@ -252,13 +253,19 @@ namespace WindowsHost
             return Path.Combine(folder, name);
         }
 
-        public static IEnumerable<string> TakeControls(string file)
+        /// <summary>
+        /// The whole lines written after the first <paramref name="taken"/> bytes. Writers only append,
+        /// so the file is never cut: a line written while it is read is taken on the next call.
+        /// </summary>
+        public static IEnumerable<string> TakeControls(string file, ref long taken)
         {
-            lock (Locker)
+            using (var stream = new FileStream(file, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite))
             {
-                var lines = File.Exists(file) ? File.ReadAllLines(file) : new string[0];
-                File.WriteAllText(file, string.Empty);
-                return lines.Where(o => o.Trim().Length > 0).ToList();
+                stream.Position = taken;
+                var text = new StreamReader(stream).ReadToEnd();
+                text = text.Substring(0, text.LastIndexOf('\n') + 1);
+                taken += System.Text.Encoding.UTF8.GetByteCount(text);
+                return text.Split('\n').Where(o => o.Trim().Length > 0).ToList();
             }
         }
 
